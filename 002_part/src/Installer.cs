@@ -430,7 +430,8 @@ internal sealed class Installer : Form {
             text.Append(line); if (i + 1 < lines.Length) text.Append('\n');
         }
         box.Text = text.ToString();
-        using (Font bold = new Font(Font, FontStyle.Bold))
+        // The bold font lives as long as the box, which keeps using it after the selection.
+        Font bold = new Font(Font, FontStyle.Bold); box.Disposed += delegate { bold.Dispose(); };
             foreach (Tuple<int, int> position in headings) { box.Select(position.Item1, position.Item2); box.SelectionFont = bold; }
         // Clears the last heading selection and leaves the caret at the start.
         box.Select(0, 0);
