@@ -429,6 +429,9 @@ internal sealed class Installer : Form {
             // box's text.
             text.Append(line); if (i + 1 < lines.Length) text.Append('\n');
         }
+        // The font is set and the handle made before the text is formatted. Mono drops formatting
+        // made before either, so the headings would lose their bold once the box is shown.
+        box.Font = Font; box.CreateControl();
         box.Text = text.ToString();
         // The bold font lives as long as the box, which keeps using it after the selection.
         Font bold = new Font(Font, FontStyle.Bold); box.Disposed += delegate { bold.Dispose(); };
