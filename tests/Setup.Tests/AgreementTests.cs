@@ -32,8 +32,8 @@ public class AgreementTests {
             Assert.Equal("EarthSiege II: Resurrection — Original Experience", first);
             box.Select(0, first.Length); Assert.True(box.SelectionFont.Bold);
             box.Select(box.Text.IndexOf("This is"), 4); Assert.False(box.SelectionFont.Bold);
-            wizard.OpenModal(wizard.Find<LinkLabel>(l => l.Name == "alternative-agreement"), preview => Assert.Contains("Ce que vous pouvez faire", Wizard.All(preview).OfType<RichTextBox>().Single().Text));
-            wizard.OpenModal(wizard.Find<LinkLabel>(l => l.Name == "microsoft-terms"), terms => Assert.Contains("Runtime components", Wizard.All(terms).OfType<RichTextBox>().Single().Text));
+            Wizard.Modal(() => Wizard.Follow(wizard.Find<LinkLabel>(l => l.Name == "alternative-agreement")), preview => { Assert.Contains("Ce que vous pouvez faire", Wizard.All(preview).OfType<RichTextBox>().Single().Text); preview.Close(); });
+            Wizard.Modal(() => Wizard.Follow(wizard.Find<LinkLabel>(l => l.Name == "microsoft-terms")), terms => { Assert.Contains("Runtime components", Wizard.All(terms).OfType<RichTextBox>().Single().Text); terms.Close(); });
             Button onward = wizard.Button("Continue");
             Assert.False(onward.Enabled);
             wizard.Find<CheckBox>(c => c.Name == "agreement-accept").Checked = true;

@@ -52,4 +52,56 @@ public class CommandLineTests {
             Assert.DoesNotContain("STEP", refused.Out);
         }
     }
+
+    [Fact]
+    public void ValidateCommandsSucceedOnGoodInputAndReportTheWorkersErrorOtherwise() {
+        string folder = Harness.Folder(), iso = Path.Combine(folder, "game.iso"), zip = Path.Combine(folder, "ffmpeg.zip"), wheel = Path.Combine(folder, "unicorn.whl"), empty = Path.Combine(folder, "empty.zip");
+        File.WriteAllText(iso, "iso"); File.WriteAllText(zip, ""); File.WriteAllText(wheel, "");
+        using (System.IO.Compression.ZipArchive archive = System.IO.Compression.ZipFile.Open(empty, System.IO.Compression.ZipArchiveMode.Create)) archive.CreateEntry("readme.txt");
+        foreach (string[] good in new[] { new[] { "validate-media", "", iso }, new[] { "validate-location", Path.Combine(folder, "Game"), "install" },
+            new[] { "validate-codecs", folder, zip }, new[] { "validate-unicorn", folder, wheel } }) {
+            Harness.Result result = Harness.Windows(good);
+            Assert.True(result.Code == 0, result.Out);
+            Assert.Contains("SUCCESS " + good[0], result.Out);
+        }
+        foreach (string[] bad in new[] { new[] { "validate-media", "", Path.Combine(folder, "missing.iso"), "The game source was not found" },
+            new[] { "validate-media", "", empty, "The ZIP file holds no ISO image" }, new[] { "validate-location", folder, "install", "Choose a new or empty folder" },
+            new[] { "validate-location", folder, "repair", "No verified installation record was found." },
+            new[] { "validate-codecs", folder, wheel, "FFmpeg: The file does not match" }, new[] { "validate-unicorn", folder, zip, "Unicorn: The file does not match" } }) {
+            Harness.Result result = Harness.Windows(bad.Take(3).ToArray());
+            Assert.Equal(2, result.Code);
+            Assert.Contains("FAILURE System.IO.IOException: " + bad[3], result.Out);
+        }
+    }
+
+    [Fact]
+    public void InstallLaysDownTheRecordsThatRemovalReadsAndRepairRestoresAProgramFile() {
+        string folder = Harness.Folder(), iso = Path.Combine(folder, "game.iso"), root = Path.Combine(folder, "Game");
+        File.WriteAllText(iso, "iso");
+        Harness.Result install = Harness.Windows("install", root, iso, "auto", "--accept-license", Harness.Setup("--show-license", "fr").Out.TrimEnd('\n').Split('\n').Last());
+        Assert.Equal(2, install.Code);
+        Assert.Contains("Worker exit code: 0", install.Out);
+        Assert.Contains("STEP Verifying the installation-folder shortcut\nFAILURE System.NotImplementedException", install.Out);
+        var json = new System.Web.Script.Serialization.JavaScriptSerializer();
+        var record = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(Path.Combine(root, "Data", "install.json")));
+        var profile = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(Path.Combine(root, "Data", "user-data", "profile.json")));
+        string[] members = File.ReadAllLines(Path.Combine(Harness.Repository, "002_part", "res", "removal.members"));
+        Assert.Equal("es2r.beta.installed.v1", record["schema"]);
+        Assert.Equal(root, record["root"]);
+        Assert.Contains((string)record["package"], File.ReadAllLines(Path.Combine(Harness.Repository, "002_part", "res", "removal.packages")));
+        Assert.True(Guid.TryParseExact((string)record["profile"], "N", out Guid unused));
+        Assert.Equal(Hex(File.ReadAllBytes(Path.Combine(root, "Programs", "Game", "candidate-manifest.json"))), record["manifest"]);
+        Assert.Equal(members, ((System.Collections.ArrayList)record["programFiles"]).Cast<string>());
+        Assert.Equal("es2r.clean.playtest-readiness.r1", profile["schema"]);
+        Assert.Equal(record["profile"], profile["profile"]); Assert.Equal(record["manifest"], profile["manifest"]);
+        Assert.True(Directory.Exists(Path.Combine(root, "Data", "run")));
+        foreach (string member in members) Assert.True(member.EndsWith("/") ? Directory.Exists(Path.Combine(root, "Programs", member)) : File.Exists(Path.Combine(root, "Programs", member)), member);
+        string play = Path.Combine(root, "Programs", "Play.exe"); byte[] launcher = File.ReadAllBytes(play);
+        string before = File.ReadAllText(Path.Combine(root, "Data", "install.json"));
+        File.Delete(play);
+        Harness.Result repair = Harness.Windows("repair", root);
+        Assert.Contains("Worker exit code: 0", repair.Out);
+        Assert.Equal(launcher, File.ReadAllBytes(play));
+        Assert.Equal(before, File.ReadAllText(Path.Combine(root, "Data", "install.json")));
+    }
 }

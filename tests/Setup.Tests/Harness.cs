@@ -20,7 +20,8 @@ internal static class Harness {
 
     internal static string Folder() {
         string path = Path.Combine(Path.GetTempPath(), "es2r-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-        Directory.CreateDirectory(path); return path;
+        // Open to the standard user that stubs/windows.sh runs the programs as.
+        Directory.CreateDirectory(path); Run("chmod", "777 " + Quote(path)); return path;
     }
 
     internal sealed class Result { public int Code; public string Out, Error; }
@@ -37,6 +38,22 @@ internal static class Harness {
 
     internal static Result Setup(params string[] args) {
         return Run("mono", Quote(Path.Combine(Output, "Setup.exe")) + " " + string.Join(" ", args.Select(Quote)));
+    }
+
+    /// <summary>
+    /// Runs a program under the Windows stand-in (stubs/windows.sh): Setup.exe by default.
+    /// </summary>
+    internal static Result Windows(params string[] args) {
+        return Run("bash", Quote(Path.Combine(Repository, "stubs", "windows.sh")) + " " + string.Join(" ", args.Select(Quote)));
+    }
+
+    /// <summary>
+    /// Runs a scenario of this assembly (Class.Method, see Driver) under the Windows stand-in, where
+    /// Setup's own checks pass, and fails with its output if the scenario fails.
+    /// </summary>
+    internal static void Scenario(string name, params string[] args) {
+        Result result = Windows(new[] { "--program", Path.Combine(Output, "Setup.Tests.exe"), name }.Concat(args).ToArray());
+        Xunit.Assert.True(result.Code == 0, result.Out + result.Error);
     }
 
     internal static string Quote(string value) { return "\"" + value + "\""; }
@@ -70,24 +87,40 @@ internal sealed class Wizard : IDisposable {
     internal int Result { get { return (int)Installer.GetField("result", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form); } }
 
     /// <summary>
-    /// Clicks a link that opens a modal window, hands that window to inspect once it is shown, then
-    /// closes it.
+    /// Runs an action that opens modal windows, and hands each window to the next handler once it
+    /// shows. A handler closes its window, or clicks the button that does.
     /// </summary>
-    internal void OpenModal(LinkLabel link, Action<Form> inspect) {
-        Form[] before = Application.OpenForms.Cast<Form>().ToArray();
-        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
-        Exception failure = null;
-        timer.Tick += delegate {
-            Form shown = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f) && f.Visible);
-            if (shown == null) return;
-            timer.Stop();
-            try { inspect(shown); } catch (Exception e) { failure = e; }
-            shown.Close();
-        };
-        timer.Start();
-        typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
-        timer.Dispose(); Pump();
+    internal static void Modal(Action open, params Action<Form>[] handlers) {
+        HashSet<Form> seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
+        int next = 0; Exception failure = null;
+        using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 }) {
+            timer.Tick += delegate {
+                Form shown = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !seen.Contains(f) && f.Visible);
+                if (shown == null || next == handlers.Length) return;
+                seen.Add(shown);
+                try { handlers[next++](shown); } catch (Exception e) { failure = failure ?? e; shown.Close(); }
+            };
+            timer.Start(); open(); timer.Stop();
+        }
+        Pump();
         if (failure != null) throw failure;
+        if (next != handlers.Length) throw new InvalidOperationException("A window did not open.");
+    }
+
+    /// <summary>
+    /// Chooses a folder in an open folder dialog (Mono's own window) and confirms it.
+    /// </summary>
+    internal static void ChooseFolder(Form browser, string path) {
+        Control tree = All(browser).Single(c => c.GetType().Name == "FolderBrowserTreeView");
+        // Browsing from the computer's root reaches any folder, as a user would.
+        tree.GetType().GetProperty("RootFolder").SetValue(tree, Environment.SpecialFolder.MyComputer);
+        tree.GetType().GetProperty("SelectedPath").SetValue(tree, path);
+        ((FolderBrowserDialog)tree.GetType().GetField("parentDialog", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(tree)).SelectedPath = path;
+        All(browser).OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+    }
+
+    internal static void Follow(LinkLabel link) {
+        typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
     }
 
     public void Dispose() { if (!Form.IsDisposed) Form.Dispose(); }
