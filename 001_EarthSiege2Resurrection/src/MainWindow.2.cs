@@ -36,23 +36,12 @@ internal sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Writes to a temporary file and flushes it to disk before swapping it in, so an interrupted
-    /// save leaves either the old journal or the new one, never a partial file. File.Replace needs
-    /// an existing target, which is why a first save uses Move.
+    /// WriteJson swaps the journal in atomically, so an interrupted save leaves either the old
+    /// journal or the new one.
     /// </summary>
     private void SaveC80Journal(Dictionary<string, object> journal)
     {
-      Directory.CreateDirectory(UserData);
-      var path = Path.Combine(UserData, "cinematic-events.json");
-      var temporary = path + ".tmp";
-      using (var stream = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None))
-      {
-        var bytes = Encoding.UTF8.GetBytes(_json.Serialize(journal));
-        stream.Write(bytes, 0, bytes.Length);
-        stream.Flush(true);
-      }
-      if (File.Exists(path)) File.Replace(temporary, path, null);
-      else File.Move(temporary, path);
+      WriteJson(Path.Combine(UserData, "cinematic-events.json"), journal);
     }
 
     /// <summary>

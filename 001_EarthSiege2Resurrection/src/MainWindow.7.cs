@@ -231,7 +231,7 @@ namespace EarthSiege2.Resurrection {
             if (screen == "main-menu") ShowMain();
             else if (screen == "service-bay") ShowBay();
             else if (screen == "missions" || screen == "practice" || screen == "training") ShowTraining();
-            else if (screen == "briefing") ShowBriefing();
+            else if (screen == "briefing") { if (_screen != "briefing") _briefingVisit++; ShowBriefing(); }
             else if (screen == "preferences") ShowPreferences();
             else if (screen == "media") ShowMediaLibrary();
             else if (screen == "save") ShowSaves();
@@ -360,9 +360,9 @@ namespace EarthSiege2.Resurrection {
         }
         void ShowMediaLibrary() {
             // This is read before ResetScreen. When the media screen redraws itself after a
-            // setting change, the earlier return target is kept so BACK does not lead back to
-            // media.
-            _beforeMedia = _screen == "media" ? _beforeMedia : _screen;
+            // setting change, or is reached back from its video archive, the earlier return
+            // target is kept so BACK does not lead back to media or the archive.
+            _beforeMedia = _screen == "media" || _screen == "cinematic-archive" ? _beforeMedia : _screen;
             ResetScreen("media", "extension-media.png");
             var assets = new[] { "intr_pt1", "intr_pt2", "c1", "pt2" };
             for (int i = 0; i < assets.Length; i++) { string id = assets[i];

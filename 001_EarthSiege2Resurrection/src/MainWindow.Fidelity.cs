@@ -502,7 +502,7 @@ namespace EarthSiege2.Resurrection
             {
                 _beforeXboxHelp = _screen;
             }
-            ResetScreen("xbox-controls");
+            ResetScreen("xbox-controls", null);
             string heading = page == 0 ? "XBOX CONTROLS" : "HDD CONTROLS";
             NativePanel(new Rect(7, 12, 625, 412), heading, false);
             if (page == 0)
