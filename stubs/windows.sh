@@ -20,6 +20,11 @@ if [ "$(id -u)" = 0 ]; then
   # The standard user needs the registry, its home and the X display's cookie.
   if [ -n "${XAUTHORITY:-}" ] && [ -f "$XAUTHORITY" ]; then cp "$XAUTHORITY" "$state/home/.Xauthority"; run+=(XAUTHORITY="$state/home/.Xauthority"); fi
   chown -R nobody "$state"
+  # A build the standard user cannot reach (a checkout under a private folder) runs from a copy.
+  if ! runuser -u nobody -- test -r "$program"; then
+    rm -rf "$state/program"; cp -r "$(dirname "$program")" "$state/program"; chown -R nobody "$state/program"
+    program="$state/program/$(basename "$program")"
+  fi
   run=(runuser -u nobody -- "${run[@]}")
 fi
 cd "$state/system"
