@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -32,6 +30,14 @@ public class AgreementTests {
             Assert.Equal("EarthSiege II: Resurrection — Original Experience", first);
             box.Select(0, first.Length); Assert.True(box.SelectionFont.Bold);
             box.Select(box.Text.IndexOf("This is"), 4); Assert.False(box.SelectionFont.Bold);
+            string copy = Path.Combine(Harness.Folder(), "EULA.en.md");
+            Wizard.Modal(() => wizard.Click("Save agreement…"), dialog => Wizard.SaveAs(dialog, copy));
+            Assert.Equal("Agreement copy saved.", wizard.Status);
+            Assert.Equal(Harness.Token("en"), "en:" + Harness.Hex(File.ReadAllBytes(copy)));
+            File.WriteAllText(copy, "mine");
+            // An existing file is refused with a message, and left as it was.
+            Wizard.Modal(() => wizard.Click("Save agreement…"), dialog => Wizard.SaveAs(dialog, copy), message => message.Close());
+            Assert.Equal("mine", File.ReadAllText(copy));
             Wizard.Modal(() => Wizard.Follow(wizard.Find<LinkLabel>(l => l.Name == "alternative-agreement")), preview => { Assert.Contains("Ce que vous pouvez faire", Wizard.All(preview).OfType<RichTextBox>().Single().Text); preview.Close(); });
             Wizard.Modal(() => Wizard.Follow(wizard.Find<LinkLabel>(l => l.Name == "microsoft-terms")), terms => { Assert.Contains("Runtime components", Wizard.All(terms).OfType<RichTextBox>().Single().Text); terms.Close(); });
             Button onward = wizard.Button("Continue");

@@ -6,8 +6,6 @@ using System.Text;
 using Xunit;
 
 public class CommandLineTests {
-    private static string Hex(byte[] bytes) { using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant(); }
-
     [Fact]
     public void ShowLicenseWritesTheAgreementThenItsToken() {
         foreach (string lang in new[] { "fr", "en" }) {
@@ -16,7 +14,7 @@ public class CommandLineTests {
             string[] lines = shown.Out.TrimEnd('\n').Split('\n');
             byte[] agreement = Encoding.UTF8.GetBytes(string.Join("\n", lines.Take(lines.Length - 1)) + "\n");
             Assert.StartsWith("# ", lines[0]);
-            Assert.Equal(lang + ":" + Hex(agreement), lines.Last());
+            Assert.Equal(lang + ":" + Harness.Hex(agreement), lines.Last());
         }
         Harness.Result unknown = Harness.Setup("--show-license", "de");
         Assert.Equal(2, unknown.Code); Assert.Equal("", unknown.Out);
@@ -27,7 +25,7 @@ public class CommandLineTests {
         string folder = Harness.Folder(), copy = Path.Combine(folder, "EULA.en.md"), french = Path.Combine(folder, "EULA.fr.md"), terms = Path.Combine(folder, "terms.rtf");
         Harness.Result exported = Harness.Setup("--export-license", "en", copy);
         Assert.Equal(0, exported.Code);
-        Assert.Equal("en:" + Hex(File.ReadAllBytes(copy)), exported.Out.Trim());
+        Assert.Equal("en:" + Harness.Hex(File.ReadAllBytes(copy)), exported.Out.Trim());
         Assert.Equal(0, Harness.Setup("--export-french-license", french).Code);
         Assert.Contains("Ce que vous pouvez faire", File.ReadAllText(french));
         Assert.Equal(0, Harness.Setup("--export-microsoft-terms", "fr", terms).Code);
@@ -43,7 +41,7 @@ public class CommandLineTests {
 
     [Fact]
     public void InstallWithoutTheFrenchTokenIsRefusedBeforeExtracting() {
-        string folder = Harness.Folder(), english = Harness.Setup("--show-license", "en").Out.TrimEnd('\n').Split('\n').Last();
+        string folder = Harness.Folder(), english = Harness.Token("en");
         foreach (string[] args in new[] { new[] { "install", Path.Combine(folder, "game"), Path.Combine(folder, "game.iso"), "auto" },
             new[] { "install", Path.Combine(folder, "game"), Path.Combine(folder, "game.iso"), "auto", "--accept-license", english } }) {
             Harness.Result refused = Harness.Setup(args);
@@ -76,9 +74,8 @@ public class CommandLineTests {
 
     [Fact]
     public void InstallLaysDownTheRecordsThatRemovalReadsAndRepairRestoresAProgramFile() {
-        string folder = Harness.Folder(), iso = Path.Combine(folder, "game.iso"), root = Path.Combine(folder, "Game");
-        File.WriteAllText(iso, "iso");
-        Harness.Result install = Harness.Windows("install", root, iso, "auto", "--accept-license", Harness.Setup("--show-license", "fr").Out.TrimEnd('\n').Split('\n').Last());
+        string folder = Harness.Folder(), root = Path.Combine(folder, "Game");
+        Harness.Result install = Harness.Install(folder);
         Assert.Equal(2, install.Code);
         Assert.Contains("Worker exit code: 0", install.Out);
         Assert.Contains("STEP Verifying the installation-folder shortcut\nFAILURE System.NotImplementedException", install.Out);
@@ -90,7 +87,7 @@ public class CommandLineTests {
         Assert.Equal(root, record["root"]);
         Assert.Contains((string)record["package"], File.ReadAllLines(Path.Combine(Harness.Repository, "002_part", "res", "removal.packages")));
         Assert.True(Guid.TryParseExact((string)record["profile"], "N", out Guid unused));
-        Assert.Equal(Hex(File.ReadAllBytes(Path.Combine(root, "Programs", "Game", "candidate-manifest.json"))), record["manifest"]);
+        Assert.Equal(Harness.Hex(File.ReadAllBytes(Path.Combine(root, "Programs", "Game", "candidate-manifest.json"))), record["manifest"]);
         Assert.Equal(members, ((System.Collections.ArrayList)record["programFiles"]).Cast<string>());
         Assert.Equal("es2r.clean.playtest-readiness.r1", profile["schema"]);
         Assert.Equal(record["profile"], profile["profile"]); Assert.Equal(record["manifest"], profile["manifest"]);

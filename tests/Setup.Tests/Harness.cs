@@ -56,6 +56,22 @@ internal static class Harness {
         Xunit.Assert.True(result.Code == 0, result.Out + result.Error);
     }
 
+    /// <summary>
+    /// The agreement's consent token, as --show-license prints it on its last line.
+    /// </summary>
+    internal static string Token(string lang) { return Setup("--show-license", lang).Out.TrimEnd('\n').Split('\n').Last(); }
+
+    internal static string Hex(byte[] bytes) { using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant(); }
+
+    /// <summary>
+    /// Installs into folder/Game from a game.iso there, through the Windows stand-in; the run stops
+    /// at the shortcut step, after the worker has laid the installation down.
+    /// </summary>
+    internal static Result Install(string folder) {
+        File.WriteAllText(Path.Combine(folder, "game.iso"), "iso");
+        return Windows("install", Path.Combine(folder, "Game"), Path.Combine(folder, "game.iso"), "auto", "--accept-license", Token("fr"));
+    }
+
     internal static string Quote(string value) { return "\"" + value + "\""; }
 }
 
@@ -117,6 +133,14 @@ internal sealed class Wizard : IDisposable {
         tree.GetType().GetProperty("SelectedPath").SetValue(tree, path);
         ((FolderBrowserDialog)tree.GetType().GetField("parentDialog", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(tree)).SelectedPath = path;
         All(browser).OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+    }
+
+    /// <summary>
+    /// Types a full path as the file name in an open save dialog (Mono's own window) and saves.
+    /// </summary>
+    internal static void SaveAs(Form dialog, string path) {
+        All(dialog).OfType<ComboBox>().Single(c => c.Text.StartsWith("EULA.")).Text = path;
+        All(dialog).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
     }
 
     internal static void Follow(LinkLabel link) {

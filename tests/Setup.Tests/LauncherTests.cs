@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -11,11 +10,10 @@ using Xunit;
 public class LauncherTests {
     [Fact]
     public void PlayBindsTheRunToTheInstallationAndHoldsTheLauncherLock() {
-        string folder = Harness.Folder(), root = Path.Combine(folder, "Game"), iso = Path.Combine(folder, "game.iso");
-        File.WriteAllText(iso, "iso");
-        Harness.Windows("install", root, iso, "auto", "--accept-license", Harness.Setup("--show-license", "fr").Out.TrimEnd('\n').Split('\n').Last());
+        string folder = Harness.Folder(), root = Path.Combine(folder, "Game");
+        Harness.Install(folder);
         string run = Path.Combine(root, "Data", "run"), game = Path.Combine(root, "Programs", "Game"), manifest;
-        using (SHA256 sha = SHA256.Create()) manifest = BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(Path.Combine(game, "candidate-manifest.json")))).Replace("-", "").ToLowerInvariant();
+        manifest = Harness.Hex(File.ReadAllBytes(Path.Combine(game, "candidate-manifest.json")));
         // The installed front end stands behind a probe that reports what it was started with,
         // then waits, so the binding can be checked against the running process.
         File.Move(Path.Combine(game, "ResurrectionLauncher.exe"), Path.Combine(folder, "frontend.exe"));

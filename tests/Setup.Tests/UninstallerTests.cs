@@ -18,9 +18,8 @@ public class UninstallerTests {
 
     [Fact]
     public void InstalledUninstallerStopsAtItsFirstWindowsBoundStep() {
-        string folder = Harness.Folder(), root = Path.Combine(folder, "Game"), iso = Path.Combine(folder, "game.iso");
-        File.WriteAllText(iso, "iso");
-        Harness.Windows("install", root, iso, "auto", "--accept-license", Harness.Setup("--show-license", "fr").Out.TrimEnd('\n').Split('\n').Last());
+        string folder = Harness.Folder(), root = Path.Combine(folder, "Game");
+        Harness.Install(folder);
         // Where Removal.Register would have put it.
         string helper = Path.Combine(root, "ES2R-Uninstall.exe");
         File.Copy(Built, helper);
