@@ -348,16 +348,20 @@ namespace EarthSiege2.Resurrection {
             finally { _nativePreparing = false; }
         }
 
+        /// <summary>
+        /// Control characters are refused, and a name is capped at 79 bytes in code page 1252.
+        /// With exception fallbacks, any character outside that code page throws instead of being
+        /// replaced, and the name is refused.
+        /// </summary>
+        private static bool NativeNameFits(string name) {
+            Encoding ansi = Encoding.GetEncoding(1252, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
+            try { return !name.Any(c => c < 32) && ansi.GetByteCount(name) <= 79; } catch (EncoderFallbackException) { return false; }
+        }
         private void NativeSaveText(string input) {
             if (_screen != "save" || _restoreSlot || _notice != null || _nativePreparing || _savedOverview == null) return;
             // A null _saveName concatenates as empty, so the first key starts the name.
             string next = _saveName + input;
-            // With exception fallbacks, any character outside code page 1252 throws instead of
-            // being replaced, and the input is refused.
-            Encoding ansi = Encoding.GetEncoding(1252, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
-            // Control characters are refused, and the name is capped at 79 bytes in code page
-            // 1252.
-            try { if (next.Any(c => c < 32) || ansi.GetByteCount(next) > 79) return; } catch (EncoderFallbackException) { return; }
+            if (!NativeNameFits(next)) return;
             _saveName = next; DrawNativeSaves();
         }
     }

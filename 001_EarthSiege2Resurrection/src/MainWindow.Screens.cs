@@ -111,9 +111,6 @@ namespace EarthSiege2.Resurrection {
    if(key==Key.Up||key==Key.Down){_registrationSkill=Math.Max(0,Math.Min(RegistrationSkills.Length-1,_registrationSkill+(key==Key.Down?1:-1)));DrawPilotRegistration();return true;}
    if(key==Key.Enter&&_cleanPadHit==null){if(_registrationName.Trim().Length>0)AcceptPilotRegistration();return true;}
    return false;}
-  void RegistrationText(string input){if(_screen!="registration"||_notice!=null||_nativePreparing)return;string next=_registrationName+input;
-   Encoding ansi=Encoding.GetEncoding(1252,EncoderFallback.ExceptionFallback,DecoderFallback.ExceptionFallback);
-   try{if(next.Any(c=>c<32)||ansi.GetByteCount(next)>79)return;}catch(EncoderFallbackException){return;}
-   _registrationName=next;DrawPilotRegistration();}
+  void RegistrationText(string input){if(_screen!="registration"||_notice!=null||_nativePreparing||!NativeNameFits(_registrationName+input))return;_registrationName+=input;DrawPilotRegistration();}
  }
 }
