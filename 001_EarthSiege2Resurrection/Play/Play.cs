@@ -13,7 +13,7 @@ namespace EarthSiege2.Resurrection {
  /// </summary>
  internal static class Play {
   private static int Main() {
-   string game=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Game"), run=Path.Combine(BetaPaths.Data(game+Path.DirectorySeparatorChar),"run"), session=Guid.NewGuid().ToString("N"), manifest;
+   string game=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Game"), run=Path.Combine(BetaPaths.Data(game),"run"), session=Guid.NewGuid().ToString("N"), manifest;
    using(var sha=SHA256.Create()) using(var file=File.OpenRead(Path.Combine(game,"candidate-manifest.json"))) manifest=BitConverter.ToString(sha.ComputeHash(file)).Replace("-","").ToLowerInvariant();
    var json=new JavaScriptSerializer();
    using var held=new FileStream(Path.Combine(run,"launcher.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.ReadWrite); held.Lock(0,1);
