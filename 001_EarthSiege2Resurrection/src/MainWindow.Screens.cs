@@ -101,8 +101,8 @@ namespace EarthSiege2.Resurrection {
   /// </summary>
   void ShowPilotRegistration(){_registrationName="";_registrationSkill=0;DrawPilotRegistration();}
   void DrawPilotRegistration(){ResetScreen("registration","main-base.png");NativePanel(new Rect(142,127,357,230),"PILOT REGISTRATION",true);
-   DrawText("Name:",new Rect(160,160,60,12),"FONT2",41,false);NativeOutline(new Rect(222,157,260,18),33);DrawText(_registrationName+"_",new Rect(226,160,252,12),"FONT2",14,false);
-   for(int i=0;i<RegistrationSkills.Length;i++){int skill=i;Rect r=new Rect(222,190+i*22,160,16);if(skill==_registrationSkill)NativeOutline(r,41);TextButton(RegistrationSkills[i],r,()=>{_registrationSkill=skill;DrawPilotRegistration();},null,"FONT2");}
+   DrawText("Name:",new Rect(160,160,60,12),"FONT2",41,false);NativeOutline(new Rect(222,157,260,18),33);string shown=_registrationName+"_";while(shown.Length>0&&TextImage(shown,"FONT2",14).PixelWidth>252)shown=shown.Substring(1);DrawText(shown,new Rect(226,160,252,12),"FONT2",14,false);
+   for(int i=0;i<RegistrationSkills.Length;i++){int skill=i;Rect r=new Rect(222,190+i*22,160,16);if(skill==_registrationSkill)DrawText(">",new Rect(r.X-12,r.Y,10,r.Height),"FONT2",41,true);TextButton(RegistrationSkills[i],r,()=>{_registrationSkill=skill;DrawPilotRegistration();},null,"FONT2");}
    TextButton("ACCEPT",new Rect(218,322,99,16),_registrationName.Trim().Length>0?(Action)AcceptPilotRegistration:null,null,"FONT2");TextButton("CANCEL",new Rect(327,322,99,16),ShowMain,null,"FONT2");}
   async void AcceptPilotRegistration(){string name=_registrationName.Trim();ShowMain();_campaignPreparationTask=PrepareCampaignResume(true,name,_registrationSkill);await _campaignPreparationTask;}
   bool RegistrationKey(Key key){if(_screen!="registration"||_notice!=null||_nativePreparing)return false;
