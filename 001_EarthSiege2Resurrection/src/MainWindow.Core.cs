@@ -48,9 +48,10 @@ namespace EarthSiege2.Resurrection {
    ShowMain();}
   /// <summary>
   /// Escape goes back as the pad's B does. F1 opens the controller help and F2 the media library
-  /// from the main menu and the service bay screens, which their BACK can return to.
+  /// from the main menu and the service bay screens but save, which their BACK can return to
+  /// without losing state. Like the pad, no key acts while a session or a job runs.
   /// </summary>
-  bool GlobalKey(Key key){if(key==Key.Escape){CleanPadBack();return true;}if((key!=Key.F1&&key!=Key.F2)||_notice!=null||!(TabScreens.ContainsValue(_screen)||_screen=="service-bay"))return false;if(key==Key.F1)ShowXboxControls(0);else Navigate("media");return true;}
+  bool GlobalKey(Key key){if(_sessionActive||_sessionPreparing||_nativePreparing||_closing||_noticeIsLoading)return false;if(key==Key.Escape){CleanPadBack();return true;}if((key!=Key.F1&&key!=Key.F2)||_notice!=null||_screen=="save"||!(TabScreens.ContainsValue(_screen)||_screen=="service-bay"))return false;if(key==Key.F1)ShowXboxControls(0);else Navigate("media");return true;}
 
   /// <summary>
   /// The readers below fall back when the map, the key or the value is missing, so optional
