@@ -569,8 +569,9 @@ internal sealed class Installer : Form {
         private void CheckCancel() { lock (gate) if (cancel) throw new OperationCanceledException(); }
         public static string FullPath(string text) {
             if (string.IsNullOrWhiteSpace(text) || !Path.IsPathRooted(text)) throw new ArgumentException("Enter the full path of the final local installation folder.");
-            // The trailing separator is trimmed, so C:\Games\ and C:\Games give the same result.
-            string path = Path.GetFullPath(text); OrdinaryPath(path); return path.TrimEnd(Path.DirectorySeparatorChar);
+            // The trailing separator is trimmed, so C:\Games\ and C:\Games give the same result. A
+            // drive root keeps it, because C: alone names that drive's current folder.
+            string path = Path.GetFullPath(text); OrdinaryPath(path); return path == Path.GetPathRoot(path) ? path : path.TrimEnd(Path.DirectorySeparatorChar);
         }
         public static void Requirements() {
             if (!Environment.Is64BitOperatingSystem) throw new InvalidOperationException("64-bit Windows is required.");

@@ -63,7 +63,7 @@ public class CommandLineTests {
             Assert.Contains("SUCCESS " + good[0], result.Out);
         }
         foreach (string[] bad in new[] { new[] { "validate-media", "", Path.Combine(folder, "missing.iso"), "The game source was not found" },
-            new[] { "validate-media", "", empty, "The ZIP file holds no ISO image" }, new[] { "validate-location", folder, "install", "Choose a new or empty folder" },
+            new[] { "validate-media", "", empty, "The ZIP file holds no ISO image" }, new[] { "validate-location", folder, "install", "Choose a new or empty folder" }, new[] { "validate-location", Path.GetPathRoot(folder), "install", "Choose a new or empty folder" },
             new[] { "validate-location", folder, "repair", "No verified installation record was found." },
             new[] { "validate-codecs", folder, wheel, "FFmpeg: The file does not match" }, new[] { "validate-unicorn", folder, zip, "Unicorn: The file does not match" } }) {
             Harness.Result result = Harness.Windows(bad.Take(3).ToArray());
