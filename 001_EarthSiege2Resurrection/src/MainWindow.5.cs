@@ -36,8 +36,8 @@ namespace EarthSiege2.Resurrection {
                 Canvas.SetTop(image, r.Y + Math.Floor((r.Height - image.Height) / 2.0));
             }
             if (_prefOn == null) {
-                _prefOn = new CroppedBitmap(ImageFile("check-off.png"), new Int32Rect(0, 0, 19, 17)); _prefOn.Freeze();
-                _prefOff = new CroppedBitmap(ImageFile("check-on.png"), new Int32Rect(0, 0, 19, 17)); _prefOff.Freeze();
+                _prefOn = new CroppedBitmap(ImageFile("check-on.png"), new Int32Rect(0, 0, 19, 17)); _prefOn.Freeze();
+                _prefOff = new CroppedBitmap(ImageFile("check-off.png"), new Int32Rect(0, 0, 19, 17)); _prefOff.Freeze();
             }
             foreach (PreferenceOption o in PreferenceOptions) {
                 string caption = FidelityString(o.Caption);
