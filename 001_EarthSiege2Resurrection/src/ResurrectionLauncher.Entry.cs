@@ -24,7 +24,7 @@ namespace EarthSiege2.Resurrection {
     if(!MainWindow.OpeningIsBound()) return 2;
     Timeline.DesiredFrameRateProperty.OverrideMetadata(typeof(Timeline),new FrameworkPropertyMetadata(60));
     // One instance per install directory; the mutex is held until Main returns.
-    bool first; using var once=new System.Threading.Mutex(true,"Local\\ES2R-Clean009-"+AppDomain.CurrentDomain.BaseDirectory.ToLowerInvariant().GetHashCode().ToString("X8"),out first);
+    bool first; using var once=new System.Threading.Mutex(true,"Local\\ES2R-Clean009-"+BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(AppDomain.CurrentDomain.BaseDirectory.ToLowerInvariant())),0,4).Replace("-",""),out first);
     if(!first) throw new InvalidOperationException("This Clean frontend is already open");
     var app=new Application{ShutdownMode=ShutdownMode.OnMainWindowClose};
     app.DispatcherUnhandledException+=(s,e)=>{MainWindow.RecordError(e.Exception);e.Handled=true;if(app.MainWindow is MainWindow window)window.ShowNotice("RESTORATION ERROR",e.Exception.Message);};
