@@ -153,8 +153,9 @@ internal sealed partial class MainWindow : Window
       var ids = ((IEnumerable)cinematics["chapterIds"]).Cast<object>()
         .Select(Convert.ToInt32).ToArray();
       var clips = NativeVideoIds(ids);
-      // Ids are mapped before the screen is reset, so an unmapped id throws before anything is
-      // drawn.
+      // Ids are mapped before the screen is reset, so an unmapped id throws, and an event that
+      // BeginC80Event would refuse returns, before anything is drawn.
+      if (_c80EventActive || string.IsNullOrEmpty(key) || clips.Length == 0) return false;
       ResetScreen("chapter", "briefing-constructor.png");
       _c80SegmentRects = new Dictionary<string, Rect>();
       if (Num(_savedOverview, "group", 0) == 1) DrawAlphaChapterSummary();
