@@ -47,7 +47,7 @@ namespace EarthSiege2.Resurrection {
   private async void OpenCampaignPicker(bool restore) {
    // Ignored while any preparation, session or event runs; _nativePreparing then blocks re-entry
    // until the worker returns.
-   if(_nativePreparing||_sessionPreparing||_sessionActive||_c80EventActive)return;
+   if(_nativePreparing||_sessionPreparing||_sessionActive||_cinematicEventActive)return;
    _nativePreparing=true;
    try {
     ShowLoading("CAMPAIGNS","Reading saved campaigns...");
@@ -87,14 +87,14 @@ namespace EarthSiege2.Resurrection {
    var row=Rows(ReadMap(Path.Combine(_root,"cinematics.json")),"clips").SingleOrDefault(r=>Str(r,"id","")==id);
    if(row==null) throw new InvalidDataException("Unknown clip: "+id);
    MediaClip original=OriginalClip(row);
-   MediaClip c80;
-   try { c80=C80Clip(id); }
+   MediaClip remastered;
+   try { remastered=RemasteredClip(id); }
    catch(InvalidDataException) { if(original==null) throw; return original; }
    catch(IOException) { if(original==null) throw; return original; }
-   c80.Fallback=original;
+   remastered.Fallback=original;
    // Map data is optional; if it cannot be read the clip plays as ordinary video.
-   if(TacticalMapVideo.Owns(id)) try { c80.Map=TacticalMapVideo.Read(c80.Path); } catch(InvalidDataException) { } catch(IOException) { }
-   return c80;}
+   if(TacticalMapVideo.Owns(id)) try { remastered.Map=TacticalMapVideo.Read(remastered.Path); } catch(InvalidDataException) { } catch(IOException) { }
+   return remastered;}
   private MediaClip OriginalClip(Dictionary<string,object> row) {
    string name=Str(row,"sourceName","");
    // sourceName must be a bare .avi file name, so it cannot reach outside the AVI folder.
@@ -107,7 +107,7 @@ namespace EarthSiege2.Resurrection {
    return new MediaClip{Id=Str(row,"id",""),Path=path,Hash=hash,Profile="Original"};}
   private async void PlayClips(string[] ids,Action returnTo,Rect rect) {
    StopOpening();StopVideo();
-   _c80PlaybackExit="loading";
+   _cinematicPlaybackExit="loading";
    // StopVideo increments the generation, so a stop or newer playback during resolution discards
    // this result.
    int generation=_videoGeneration;
@@ -115,20 +115,20 @@ namespace EarthSiege2.Resurrection {
    try { MediaClip[] clips=await Task.Run(()=>ids.Select(ResolveClip).ToArray()); if(generation!=_videoGeneration||_closing) return;
     _videoQueue=new Queue<MediaClip>(clips);_videoReturn=returnTo;
     _videoLayer=new Grid{Width=rect.Width,Height=rect.Height,Background=Brushes.Black};
-    _videoLayer.MouseLeftButtonUp+=(s,e)=>{ _c80PlaybackExit="skipped"; NextVideo();e.Handled=true;};
+    _videoLayer.MouseLeftButtonUp+=(s,e)=>{ _cinematicPlaybackExit="skipped"; NextVideo();e.Handled=true;};
     Canvas.SetLeft(_videoLayer,rect.X);Canvas.SetTop(_videoLayer,rect.Y);_canvas.Children.Add(_videoLayer);
     UpdateMusic();NextVideo();}
-   catch(Exception) { if(generation!=_videoGeneration||_closing) return; _c80PlaybackExit="failed"; StopVideo();returnTo();ShowNotice("MEDIA UNAVAILABLE","The cinematic could not be verified. See the Troubleshooting guide.");}}
+   catch(Exception) { if(generation!=_videoGeneration||_closing) return; _cinematicPlaybackExit="failed"; StopVideo();returnTo();ShowNotice("MEDIA UNAVAILABLE","The cinematic could not be verified. See the Troubleshooting guide.");}}
   private void NextVideo() {
    if(_videoLayer==null||_videoQueue==null) return;
    // Still "loading" at the end of the queue means every clip played through; skipped or failed
    // states are kept.
-   if(_videoQueue.Count==0) { if(_c80PlaybackExit=="loading") _c80PlaybackExit="ended"; FinishVideo();return; }
+   if(_videoQueue.Count==0) { if(_cinematicPlaybackExit=="loading") _cinematicPlaybackExit="ended"; FinishVideo();return; }
    StartVideo(_videoQueue.Dequeue());}
   private void StartVideo(MediaClip clip) {
    // The old attempt is torn down first, so its handlers see _video changed and do nothing.
    ReleaseVideoAttempt();_currentClip=clip;
-   PlaceC80Segment(clip.Id);
+   PlaceCinematicSegment(clip.Id);
    if(clip.Map!=null) { StartMapVideo(clip.Map); return; }
    var player=new MediaElement{Stretch=Stretch.Uniform,LoadedBehavior=MediaState.Manual,UnloadedBehavior=MediaState.Close,Volume=Volume("mediaVolume",.85),ScrubbingEnabled=true};
    _video=player;var progress=Stopwatch.StartNew();var position=TimeSpan.Zero;
@@ -160,9 +160,9 @@ namespace EarthSiege2.Resurrection {
   /// OriginalClip never sets a fallback, so at most one retry happens before the queue ends as
   /// "failed".
   /// </summary>
-  private void FailVideoAttempt() { var fallback=_currentClip.Fallback; if(fallback!=null) { StartVideo(fallback); return; } _c80PlaybackExit="failed"; FinishVideo(); ShowNotice("VIDEO FAILED","This cinematic could not be played. See the Troubleshooting guide.");}
+  private void FailVideoAttempt() { var fallback=_currentClip.Fallback; if(fallback!=null) { StartVideo(fallback); return; } _cinematicPlaybackExit="failed"; FinishVideo(); ShowNotice("VIDEO FAILED","This cinematic could not be played. See the Troubleshooting guide.");}
   private void FinishVideo() {
-   if(_c80PlaybackExit=="loading") _c80PlaybackExit="interrupted";
+   if(_cinematicPlaybackExit=="loading") _cinematicPlaybackExit="interrupted";
    // returnTo is read before StopVideo clears _videoReturn.
    Action returnTo=_videoReturn;StopVideo();if(returnTo!=null)returnTo();}
   private void ReleaseVideoAttempt() {

@@ -29,7 +29,7 @@ internal sealed partial class MainWindow : Window
       }).ToArray();
     }
 
-    private Dictionary<string, object> ReadC80Journal()
+    private Dictionary<string, object> ReadCinematicJournal()
     {
       var path = Path.Combine(UserData, "cinematic-events.json");
       return File.Exists(path) ? ReadMap(path) : new Dictionary<string, object>();
@@ -39,7 +39,7 @@ internal sealed partial class MainWindow : Window
     /// WriteJson swaps the journal in atomically, so an interrupted save leaves either the old
     /// journal or the new one.
     /// </summary>
-    private void SaveC80Journal(Dictionary<string, object> journal)
+    private void SaveCinematicJournal(Dictionary<string, object> journal)
     {
       WriteJson(Path.Combine(UserData, "cinematic-events.json"), journal);
     }
@@ -49,47 +49,47 @@ internal sealed partial class MainWindow : Window
     /// list is empty, the key was logged before, or every id is -1. An unmapped id throws from
     /// NativeVideoIds before anything is claimed.
     /// </summary>
-    private bool BeginC80Event(string key, int[] ids, Action returned, Rect rect)
+    private bool BeginCinematicEvent(string key, int[] ids, Action returned, Rect rect)
     {
-      if (_c80EventActive || string.IsNullOrEmpty(key) || ids.Length == 0) return false;
-      var journal = ReadC80Journal();
+      if (_cinematicEventActive || string.IsNullOrEmpty(key) || ids.Length == 0) return false;
+      var journal = ReadCinematicJournal();
       if (journal.ContainsKey(key)) return false;
       var clips = NativeVideoIds(ids);
       if (clips.Length == 0) return false;
       journal[key] = new { state = "claimed", ids = ids, at = DateTime.UtcNow.ToString("o") };
-      SaveC80Journal(journal);
-      _c80EventActive = true;
-      _c80PlaybackExit = "loading";
+      SaveCinematicJournal(journal);
+      _cinematicEventActive = true;
+      _cinematicPlaybackExit = "loading";
       Action finish = null;
       // finish refers to itself so the alpha title can call it again when it closes.
       // _alphaTitleArmed is cleared first, so that second call skips the title and settles the
       // journal entry.
       finish = () =>
       {
-        if (!_c80EventActive) return;
-        if (_alphaTitleArmed && !_closing && (_c80PlaybackExit == "ended" || _c80PlaybackExit == "skipped"))
+        if (!_cinematicEventActive) return;
+        if (_alphaTitleArmed && !_closing && (_cinematicPlaybackExit == "ended" || _cinematicPlaybackExit == "skipped"))
         {
           _alphaTitleArmed = false;
           try { ShowAlphaTitle(finish); return; }
-          catch (Exception) { _c80PlaybackExit = "failed"; }
+          catch (Exception) { _cinematicPlaybackExit = "failed"; }
         }
         _alphaTitleArmed = false;
         ClearAlphaTitle();
         try
         {
-          var settled = ReadC80Journal();
-          settled[key] = new { state = _c80PlaybackExit, ids = ids, at = DateTime.UtcNow.ToString("o") };
-          SaveC80Journal(settled);
+          var settled = ReadCinematicJournal();
+          settled[key] = new { state = _cinematicPlaybackExit, ids = ids, at = DateTime.UtcNow.ToString("o") };
+          SaveCinematicJournal(settled);
         }
         catch (Exception) { }
-        _c80EventActive = false;
+        _cinematicEventActive = false;
         _chapterSequenceActive = false;
-        _c80SegmentRects = null;
-        _c80EventCancel = null;
+        _cinematicSegmentRects = null;
+        _cinematicEventCancel = null;
         // An interrupted event remains claimed and never plays again.
         if (!_closing) returned();
       };
-      _c80EventCancel = finish;
+      _cinematicEventCancel = finish;
       PlayClips(clips, finish, rect);
       return true;
     }
@@ -98,14 +98,14 @@ internal sealed partial class MainWindow : Window
     /// With returned false, _closing is raised only for the duration of the completion. The journal
     /// entry is still settled as "interrupted", but the return callback is not run.
     /// </summary>
-    private void AbortC80Event(bool returned)
+    private void AbortCinematicEvent(bool returned)
     {
-      if (!_c80EventActive) return;
+      if (!_cinematicEventActive) return;
       // Set before the completion runs, so the title is skipped and "interrupted" is what gets
       // logged.
-      _c80PlaybackExit = "interrupted";
-      // Captured before StopVideo, because the completion clears _c80EventCancel.
-      var completion = _c80EventCancel;
+      _cinematicPlaybackExit = "interrupted";
+      // Captured before StopVideo, because the completion clears _cinematicEventCancel.
+      var completion = _cinematicEventCancel;
       StopVideo();
       if (returned) { if (completion != null) completion(); }
       else
@@ -124,10 +124,10 @@ internal sealed partial class MainWindow : Window
         new Rect(15,330,610,144), "FONT2", 41);
     }
 
-    private void MaybeR2Chapter()
+    private void MaybeBayChapter()
     {
       if (_closing || _screen != "service-bay" || _activeMode != "campaign" ||
-          _nativePreparing || _videoLayer != null || _c80EventActive) return;
+          _nativePreparing || _videoLayer != null || _cinematicEventActive) return;
       if (Num(_savedOverview, "group", 0) != 1) return;
       BeginPendingChapter(ShowBay);
     }
@@ -147,17 +147,17 @@ internal sealed partial class MainWindow : Window
       var cinematics = Map(_savedOverview, "cinematics");
       if (cinematics == null || !Flag(cinematics, "chapterAuto", false)) return false;
       var key = Str(cinematics, "chapterKey", "");
-      if (ReadC80Journal().ContainsKey(key)) return false;
+      if (ReadCinematicJournal().ContainsKey(key)) return false;
       // The claim is written before playback starts, so a crash or abort part-way through leaves
       // the key in the journal and the event never plays again.
       var ids = ((IEnumerable)cinematics["chapterIds"]).Cast<object>()
         .Select(Convert.ToInt32).ToArray();
       var clips = NativeVideoIds(ids);
       // Ids are mapped before the screen is reset, so an unmapped id throws, and an event that
-      // BeginC80Event would refuse returns, before anything is drawn.
-      if (_c80EventActive || string.IsNullOrEmpty(key) || clips.Length == 0) return false;
+      // BeginCinematicEvent would refuse returns, before anything is drawn.
+      if (_cinematicEventActive || string.IsNullOrEmpty(key) || clips.Length == 0) return false;
       ResetScreen("chapter", "briefing-constructor.png");
-      _c80SegmentRects = new Dictionary<string, Rect>();
+      _cinematicSegmentRects = new Dictionary<string, Rect>();
       if (Num(_savedOverview, "group", 0) == 1) DrawAlphaChapterSummary();
       else
       {
@@ -180,60 +180,60 @@ internal sealed partial class MainWindow : Window
       // The first clip plays in the left pane, the second in the right pane, and any further clips
       // fill the whole 640x480 screen.
       for (int i = 0; i < clips.Length; i++)
-        _c80SegmentRects[clips[i]] = i == 0 ? new Rect(21,86,239,179) :
+        _cinematicSegmentRects[clips[i]] = i == 0 ? new Rect(21,86,239,179) :
           i == 1 ? new Rect(290,67,295,226) : new Rect(0,0,640,480);
       _alphaTitleArmed = Num(_savedOverview, "group", 0) >= 1 && Num(_savedOverview, "group", 0) <= 4;
       // Both flags are set before the event starts and cleared again if it does not start, so a
       // refused event leaves no chapter state behind.
       _chapterSequenceActive = true;
-      if (BeginC80Event(key, ids, completed, new Rect(21,86,239,179))) return true;
+      if (BeginCinematicEvent(key, ids, completed, new Rect(21,86,239,179))) return true;
       _chapterSequenceActive = false;
       _alphaTitleArmed = false;
       return false;
     }
 
-    private void MaybeC80Briefing()
+    private void MaybeBriefingCinematic()
     {
-      if (_activeMode != "campaign" || _missionPane != "briefing" || _nativePreparing || _videoLayer != null || _c80EventActive) return;
+      if (_activeMode != "campaign" || _missionPane != "briefing" || _nativePreparing || _videoLayer != null || _cinematicEventActive) return;
       var c = Map(_savedOverview, "cinematics");
       if (c == null) return;
       var id = (int)Num(c, "briefingId", -1);
       // The visit counter is part of the key, so each visit to the briefing gets its own journal
       // entry.
       var key = Str(c, "eventKey", "") + ":visit:" + _briefingVisit;
-      if (id != -1) BeginC80Event(key,
+      if (id != -1) BeginCinematicEvent(key,
         new[] { id }, ShowBriefing, new Rect(21,86,239,179));
     }
 
-    private void PlayC80Return(Action completed = null)
+    private void PlayCinematicReturn(Action completed = null)
     {
       var standard = completed ?? ShowNativeResults;
-      var event20 = _c80Return;
+      var cinematicReturn = _cinematicReturn;
       // Cleared before any check, so a pending return is used at most once. An unverified return
       // ends here without calling the fallback.
-      _c80Return = null;
-      if (event20 == null || !Flag(event20, "verified", false)) return;
-      var ids = ((IEnumerable)event20["ids"]).Cast<object>()
+      _cinematicReturn = null;
+      if (cinematicReturn == null || !Flag(cinematicReturn, "verified", false)) return;
+      var ids = ((IEnumerable)cinematicReturn["ids"]).Cast<object>()
         .Select(Convert.ToInt32).ToArray();
       CloseNotice();
       Rect target;
       // Each failure path after this point falls back to the standard results screen.
-      if (!DebriefLayout.TryReturnRectangle(event20, out target))
+      if (!DebriefLayout.TryReturnRectangle(cinematicReturn, out target))
       {
         standard(); return;
       }
-      if ((int)Num(event20, "nativeEndState", 0) == 2 && ids.Length > 0)
+      if ((int)Num(cinematicReturn, "nativeEndState", 0) == 2 && ids.Length > 0)
       {
         // The report is drawn under the video so it is already in place when playback ends. Its
         // logo stays hidden while the video covers it.
         if (!TryDrawMissionReport()) ResetScreen("results", "briefing-constructor.png");
-        if (_missionReport != null && !MissionReportMatchesEvent(event20)) { standard(); return; }
+        if (_missionReport != null && !MissionReportMatchesEvent(cinematicReturn)) { standard(); return; }
         if (_missionReport != null && _reportLogo != null) _reportLogo.Visibility = Visibility.Hidden;
       }
-      if (!BeginC80Event(Str(event20, "eventKey", ""), ids, standard, target)) standard();
+      if (!BeginCinematicEvent(Str(cinematicReturn, "eventKey", ""), ids, standard, target)) standard();
     }
 
-    private MediaClip C80Clip(string id)
+    private MediaClip RemasteredClip(string id)
     {
       var manifest = ReadMap(Path.Combine(_root, "cinematics.json"));
       var row = Rows(manifest, "clips").SingleOrDefault(r => Str(r, "id", "") == id);
@@ -370,7 +370,7 @@ internal sealed partial class MainWindow : Window
       if (press == 0) return;
       // B is handled even while video plays. Every other input is ignored during playback.
       if ((press & 0x2000) != 0) { CleanPadBack(); return; }
-      if (_videoLayer != null || _c80EventActive || _chapterSequenceActive) return;
+      if (_videoLayer != null || _cinematicEventActive || _chapterSequenceActive) return;
       var host = (DependencyObject)_notice ?? _canvas;
       var hits = _cleanPadHits.Where(h => h.Action != null &&
         h.Element.IsEnabled && h.Element.Parent == host).ToList();
@@ -412,7 +412,7 @@ internal sealed partial class MainWindow : Window
     private void CleanPadBack()
     {
       CleanPadRelease();
-      if (_c80EventActive) { AbortC80Event(true); return; }
+      if (_cinematicEventActive) { AbortCinematicEvent(true); return; }
       if (_videoLayer != null) { FinishVideo(); return; }
       if (_notice != null) { if (!_noticeIsLoading) CloseNotice(); return; }
       if (_screen == "preferences") { FinishPreferences(false); return; }
@@ -455,25 +455,25 @@ internal sealed partial class MainWindow : Window
     private bool BeginCleanDebrief(Dictionary<string, object> result,
       Action resume)
     {
-      var event20 = Map(result, "cinematicReturn");
+      var cinematicReturn = Map(result, "cinematicReturn");
       // The return must be verified, belong to this session, carry the "return:" key for it, and
       // not have been presented yet in this session.
-      if (!Flag(event20, "verified", false) ||
-          Str(event20, "sessionId", "") != _sessionId ||
-          Str(event20, "eventKey", "") != "return:" + _sessionId ||
-          Num(event20, "nativeEndState", 0) != 2 ||
+      if (!Flag(cinematicReturn, "verified", false) ||
+          Str(cinematicReturn, "sessionId", "") != _sessionId ||
+          Str(cinematicReturn, "eventKey", "") != "return:" + _sessionId ||
+          Num(cinematicReturn, "nativeEndState", 0) != 2 ||
           _presentedCleanReturn == _sessionId)
         return false;
-      var journal = ReadC80Journal();
-      if (journal.ContainsKey(Str(event20, "eventKey", ""))) return false;
+      var journal = ReadCinematicJournal();
+      if (journal.ContainsKey(Str(cinematicReturn, "eventKey", ""))) return false;
       _nativeResults = Map(result, "nativeResults"); _resultFresh = true;
       _witnessResult = false;
-      _c80Return = event20;
+      _cinematicReturn = cinematicReturn;
       BindMissionReport(Map(result, "missionReport"));
-      if (_missionReport == null) { _c80Return = null; return false; }
+      if (_missionReport == null) { _cinematicReturn = null; return false; }
       _presentedCleanReturn = _sessionId;
       _completeCleanDebrief = resume;
-      try { PlayC80Return(ShowCleanDebriefReport); }
+      try { PlayCinematicReturn(ShowCleanDebriefReport); }
       catch (Exception) { ShowCleanDebriefReport(); ShowNotice("MEDIA UNAVAILABLE",
         "The verified Mission Report is shown without video."); }
       return true;
@@ -491,7 +491,7 @@ internal sealed partial class MainWindow : Window
 
     private void FinishCleanDebrief()
     {
-      if (_c80EventActive || _completeCleanDebrief == null) return;
+      if (_cinematicEventActive || _completeCleanDebrief == null) return;
       // The action is cleared before it runs, so a second CONTINUE cannot resume twice.
       var action = _completeCleanDebrief; _completeCleanDebrief = null;
       _missionReport = null; _nativeResults = null; _resultFresh = false;

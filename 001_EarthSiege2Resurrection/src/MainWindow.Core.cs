@@ -16,7 +16,7 @@ namespace EarthSiege2.Resurrection {
  internal sealed partial class MainWindow : Window {
   // The front end lives in <install>\Programs\Game\; its data is BetaPaths.Data of that folder, <install>\Data.
   readonly string _root=AppDomain.CurrentDomain.BaseDirectory,_assetRoot=AppDomain.CurrentDomain.BaseDirectory;
-  string _userRoot,_campaignId="",_screen,_nativeMission,_missionPane="briefing",_beforeMedia,_beforeXboxHelp,_c80PlaybackExit,_registrationName="";
+  string _userRoot,_campaignId="",_screen,_nativeMission,_missionPane="briefing",_beforeMedia,_beforeXboxHelp,_cinematicPlaybackExit,_registrationName="";
   readonly Canvas _canvas=new Canvas{Width=640,Height=480,ClipToBounds=true,Background=Brushes.Black};
   readonly JavaScriptSerializer _json=new JavaScriptSerializer{MaxJsonLength=int.MaxValue};
   readonly List<NativeHit> _hits=new List<NativeHit>(),_cleanPadHits=new List<NativeHit>();
@@ -43,7 +43,7 @@ namespace EarthSiege2.Resurrection {
    KeyDown+=(s,e)=>{if(!e.Handled)e.Handled=PreferenceShortcut(e.Key)||FidelityKey(e.Key)||NativeSaveKey(e.Key)||RegistrationKey(e.Key)||ArmoryKey(e.Key)||GlobalKey(e.Key);};
    TextInput+=(s,e)=>{NativeSaveText(e.Text);RegistrationText(e.Text);};
    MouseWheel+=NativeWheel;
-   Closing+=(s,e)=>{_closing=true;AbortC80Event(false);StopVideo();StopTacticalClock();StopOpening();CancelNativePreparation();};
+   Closing+=(s,e)=>{_closing=true;AbortCinematicEvent(false);StopVideo();StopTacticalClock();StopOpening();CancelNativePreparation();};
    Closed+=(s,e)=>DisposeAudio();
    ShowMain();}
   /// <summary>

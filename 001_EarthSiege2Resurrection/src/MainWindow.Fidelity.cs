@@ -170,7 +170,7 @@ namespace EarthSiege2.Resurrection
         /// </summary>
         private bool FidelityKey(Key key, bool shift)
         {
-            if (_sessionActive || _sessionPreparing || _nativePreparing || _closing || _noticeIsLoading || _videoLayer != null || _c80EventActive || _chapterSequenceActive)
+            if (_sessionActive || _sessionPreparing || _nativePreparing || _closing || _noticeIsLoading || _videoLayer != null || _cinematicEventActive || _chapterSequenceActive)
             {
                 return false;
             }

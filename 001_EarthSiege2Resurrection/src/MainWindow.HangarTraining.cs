@@ -184,7 +184,7 @@ namespace EarthSiege2.Resurrection {
             try {
                 var result = await RunPreparationWorker(Quote(Path.Combine(_root, "c65/hangar.py")) + " reconcile --session " + Quote(sessionId));
                 _campaignReturnApplied = Flag(result, "campaignUpdated", false);
-                _c80Return = Map(result, "cinematicReturn"); BindMissionReport(Map(result, "missionReport"));
+                _cinematicReturn = Map(result, "cinematicReturn"); BindMissionReport(Map(result, "missionReport"));
                 if (Map(result, "terminal") != null) {
                     _savedOverview = Map(result, "overview"); _preparedId = null; _selectedMission = false;
                     _campaignReturnMessage = Num(Map(result, "terminal"), "nativeEndState", 0) == 1 ? "Native campaign complete. Final checkpoint saved; no successor mission." : "Native terminal outcome archived. The preceding checkpoint is preserved, without applying returned rewards.";
@@ -220,7 +220,7 @@ namespace EarthSiege2.Resurrection {
         private string TrainingArguments() { return string.Join(" ", new[]{"ammo","damage","difficulty","time","herc"}.Select(n => "--" + n + " " + (int)Num(_trainingSettings, n, 0))); }
 
         private async void BeginIndependent(string mode) {
-            if (_nativePreparing || _sessionPreparing || _sessionActive || _c80EventActive) return;
+            if (_nativePreparing || _sessionPreparing || _sessionActive || _cinematicEventActive) return;
             if (!CleanPermission()) { ShowNotice("MISSION NOT AVAILABLE", "Open EarthSiege II: Resurrection from its installed shortcut."); return; }
             _independentTask = PrepareIndependent(mode);
             // The session starts only after preparation succeeded and the window is not closing.

@@ -145,9 +145,9 @@ namespace EarthSiege2.Resurrection {
                 // TryDrawMissionReport. Flag must be 0 or 1 because it picks string 326 or 327.
                 if (!(report.You.Length == 3 && report.Squad.Length == 3 && report.Videos.Length <= 1 && report.Flag >= 0 && report.Flag <= 1 &&
                     !string.IsNullOrEmpty(report.Summary) && report.EventKey == "return:" + report.Session)) throw new InvalidDataException("Incomplete report presentation");
-                if (_c80Return == null || Str(_c80Return, "sessionId", "") != report.Session ||
-                    Str(_c80Return, "eventKey", "") != report.EventKey || Num(_c80Return, "nativeEndState", 0) != 2 ||
-                    !CompletedMissionReport.Ints(_c80Return, "ids").SequenceEqual(report.Videos)) throw new InvalidDataException("Report/cinematic binding differs");
+                if (_cinematicReturn == null || Str(_cinematicReturn, "sessionId", "") != report.Session ||
+                    Str(_cinematicReturn, "eventKey", "") != report.EventKey || Num(_cinematicReturn, "nativeEndState", 0) != 2 ||
+                    !CompletedMissionReport.Ints(_cinematicReturn, "ids").SequenceEqual(report.Videos)) throw new InvalidDataException("Report/cinematic binding differs");
                 _missionReport = report;
             } catch (Exception) { }
         }
@@ -265,7 +265,7 @@ namespace EarthSiege2.Resurrection {
             // The current pane is outlined, and switching panes returns to the top.
             for (int i = 0; i < panes.Length; i++) { string pane = panes[i]; Rect r = new Rect(new[]{21,164,308}[i],449,137,20); if (_missionPane == pane) NativeOutline(r, 33); TextButton(labels[i], r, () => { _missionPane = pane; _missionScroll = 0; ShowBriefing(); }, null, "FONT2"); }
             TextButton("Rock & Roll >", new Rect(497, 449, 122, 20), () => StartNativeSession(false), "Start this mission with your selected campaign and formation.", "FONT2");
-            MaybeC80Briefing();
+            MaybeBriefingCinematic();
         }
         private List<string> NativeWrappedLines(string text, int width) {
             var lines = new List<string>();

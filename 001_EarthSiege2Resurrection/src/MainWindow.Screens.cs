@@ -28,7 +28,7 @@ namespace EarthSiege2.Resurrection {
   /// preparation: until a session closes cleanly, resume reopens that exact preparation and a new
   /// campaign is refused.
   /// </summary>
-  bool R2PreparationLocked(){return _activeMode=="campaign"&&_preparedId!=null&&_sessionId!=null&&_sessionError!=null;}
+  bool CampaignPreparationLocked(){return _activeMode=="campaign"&&_preparedId!=null&&_sessionId!=null&&_sessionError!=null;}
   /// <summary>
   /// The prepared inputs still hash as recorded. Campaign preparations are checked as the
   /// independent ones are, in UserData\modes\p\{id}, with the four-file set; a map loaded for

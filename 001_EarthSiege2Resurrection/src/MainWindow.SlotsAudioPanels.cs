@@ -153,8 +153,8 @@ namespace EarthSiege2.Resurrection
 
         void BeginCampaignNew()
         {
-            if (_nativePreparing || _sessionPreparing || _sessionActive || _c80EventActive) return;
-            if (R2PreparationLocked()) { ShowNotice("SESSION PREPARED", "Campaign changes are locked until this session is closed."); return; }
+            if (_nativePreparing || _sessionPreparing || _sessionActive || _cinematicEventActive) return;
+            if (CampaignPreparationLocked()) { ShowNotice("SESSION PREPARED", "Campaign changes are locked until this session is closed."); return; }
             ShowPilotRegistration();
         }
         void BeginCampaignResume()
@@ -165,7 +165,7 @@ namespace EarthSiege2.Resurrection
         {
             // While a session is prepared, resume reopens that exact preparation and creating a
             // new campaign is refused.
-            if (R2PreparationLocked())
+            if (CampaignPreparationLocked())
             { if (!createNew) return await ResumeExactPreparedCampaign(); ShowNotice("SESSION PREPARED", "Campaign changes are locked until this session is closed."); return false; }
             _nativePreparing = true;
             if (_screen=="main-menu") ShowLoading("LOADING CAMPAIGN", "Reading your campaign and verifying mission data...");

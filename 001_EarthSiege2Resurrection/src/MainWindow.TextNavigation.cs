@@ -215,7 +215,7 @@ namespace EarthSiege2.Resurrection {
             // Pad focus is released before its hit list is emptied.
             CleanPadRelease(); _cleanPadHits.Clear();
             StopTacticalClock();
-            AbortC80Event(false); StopOpening(); StopVideo();
+            AbortCinematicEvent(false); StopOpening(); StopVideo();
             // Everything from the previous screen, notice included, is dropped before the
             // background is added first, so later elements draw above it.
             _notice = null; _noticeIsLoading = false; _canvas.Children.Clear(); _hits.Clear(); _screen = screen;
@@ -278,7 +278,7 @@ namespace EarthSiege2.Resurrection {
         }
         void ShowBay() {
             // Queued on the dispatcher, so it runs after the bay screen has been drawn.
-            ResetScreen("service-bay", "service-base.png"); AddTabs(); Dispatcher.BeginInvoke((Action)MaybeR2Chapter);
+            ResetScreen("service-bay", "service-base.png"); AddTabs(); Dispatcher.BeginInvoke((Action)MaybeBayChapter);
         }
         void ShowManagement(string screen) {
             ResetScreen(screen, screen + "-native-layout.png"); CutManagementHatches(screen); AddTabs(screen);

@@ -60,7 +60,7 @@ if(items.Length>_armoryVisible.Count||_armoryOffset>0){TextButton("^",new Rect(1
         /// Dispositions 0 and 3 differ only in their two message strings, and any other value
         /// throws.
         /// </summary>
-        private void ShowNativeTerminal(){var terminal=Map(_savedOverview,"terminal");if(terminal==null)return;int disposition=(int)Num(terminal,"nativeEndState");if(disposition==1){ShowMain();BeginC80Event("full-run-ending:"+Str(terminal,"sessionId"),new[]{83,84},ShowMain,new Rect(0,0,640,480));return;}if(Flag(terminal,"replayDeclined")){ShowMain();return;}switch(disposition){case 0:case 3:ResetScreen("terminal","service-base.png");ClearNativeRegion(new Rect(0,0,25,30));
+        private void ShowNativeTerminal(){var terminal=Map(_savedOverview,"terminal");if(terminal==null)return;int disposition=(int)Num(terminal,"nativeEndState");if(disposition==1){ShowMain();BeginCinematicEvent("full-run-ending:"+Str(terminal,"sessionId"),new[]{83,84},ShowMain,new Rect(0,0,640,480));return;}if(Flag(terminal,"replayDeclined")){ShowMain();return;}switch(disposition){case 0:case 3:ResetScreen("terminal","service-base.png");ClearNativeRegion(new Rect(0,0,25,30));
                 // YES sits on the right and NO on the left. The running task is kept in a field as
                 // well as awaited.
                 var strings=Map(_layout,"strings");NativePanel(new Rect(206,199,228,126),Str(strings,"308"),true);DrawText(Str(strings,disposition==3?"309":"311"),new Rect(226,244,200,13),"FONT2",41,true);DrawText(Str(strings,disposition==3?"310":"312"),new Rect(226,259,200,13),"FONT2",41,true);Rect yes=new Rect(324,301,98,15),no=new Rect(216,301,98,15);NativeOutline(yes,34);NativeOutline(no,34);TextButton(Str(strings,"313"),yes,async delegate{_terminalResumeTask=ResumeC68Checkpoint();await _terminalResumeTask;},null,"FONT2");TextButton(Str(strings,"314"),no,async delegate{_terminalDeclineTask=DeclineNativeReplay();await _terminalDeclineTask;},null,"FONT2");break;default:throw new InvalidDataException("Unknown native terminal disposition");}}
@@ -99,5 +99,5 @@ if(items.Length>_armoryVisible.Count||_armoryOffset>0){TextButton("^",new Rect(1
         /// <summary>
         /// Nothing changes when the id has no rectangle or there is no video layer.
         /// </summary>
-        private void PlaceC80Segment(string id){Rect rect;if(_c80SegmentRects==null||!_c80SegmentRects.TryGetValue(id,out rect)||_videoLayer==null)return;_videoLayer.Width=rect.Width;_videoLayer.Height=rect.Height;Canvas.SetLeft(_videoLayer,rect.X);Canvas.SetTop(_videoLayer,rect.Y);}}
+        private void PlaceCinematicSegment(string id){Rect rect;if(_cinematicSegmentRects==null||!_cinematicSegmentRects.TryGetValue(id,out rect)||_videoLayer==null)return;_videoLayer.Width=rect.Width;_videoLayer.Height=rect.Height;Canvas.SetLeft(_videoLayer,rect.X);Canvas.SetTop(_videoLayer,rect.Y);}}
 }
