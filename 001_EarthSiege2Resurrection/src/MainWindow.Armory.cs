@@ -16,7 +16,7 @@ using System.Windows.Threading;
 namespace EarthSiege2.Resurrection {
 internal sealed partial class MainWindow : Window {
 [DllImport("xinput1_4.dll", EntryPoint = "XInputGetState")]
-static extern uint CleanGetPad(uint index, out CleanPad state);
+static extern uint XInputGetState(uint index, out XInputState state);
 Dictionary<string, object> _armoryNative;
 Action _armoryYes;
 int _scrapClass;
@@ -35,13 +35,13 @@ bool _cinematicEventActive;
 bool _chapterSequenceActive;
 Action _cinematicEventCancel;
 Dictionary<string, Rect> _cinematicSegmentRects;
-DispatcherTimer _cleanPadTimer;
-bool _cleanPadNeutral;
-ushort _cleanPadPrevious;
-NativeHit _cleanPadHit;
-DateTime _cleanPadScan;
-Action _completeCleanDebrief;
-string _presentedCleanReturn;
+DispatcherTimer _padTimer;
+bool _padNeutral;
+ushort _padPrevious;
+NativeHit _padHit;
+DateTime _padScan;
+Action _completeDebrief;
+string _presentedReturn;
 int _crewOrder;
 Dictionary<string, object> _hercComposition;
 int _hardpoint;

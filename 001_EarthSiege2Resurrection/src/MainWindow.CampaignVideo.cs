@@ -51,7 +51,7 @@ namespace EarthSiege2.Resurrection {
    _nativePreparing=true;
    try {
     ShowLoading("CAMPAIGNS","Reading saved campaigns...");
-    Dictionary<string,object> result=await CleanWorker(Quote(BetaPaths.Runtime(_root,"frontend_store.py"))+" campaigns list");
+    Dictionary<string,object> result=await RunWorker(Quote(BetaPaths.Runtime(_root,"frontend_store.py"))+" campaigns list");
     // The window may have closed or left the main menu during the await, and drawing the picker
     // then would replace another screen.
     if(_closing||_screen!="main-menu") return;
@@ -242,7 +242,7 @@ namespace EarthSiege2.Resurrection {
   private sealed class SaveSlotMatch { public int i; public MainWindow Owner; internal bool Matches(Dictionary<string,object> s) { return Num(s,"slot",0)==i; } }
   private sealed class SaveSlotChoice { public int slot; public SaveSlotMatch Match; internal void Select() { Match.Owner._saveSlot=slot;Match.Owner.DrawNativeSaves(); } }
 
-  private struct CleanPad { internal uint Packet;internal ushort Buttons;internal byte LT,RT;internal short LX,LY,RX,RY; }
+  private struct XInputState { internal uint Packet;internal ushort Buttons;internal byte LT,RT;internal short LX,LY,RX,RY; }
   private struct ReturnInputInfo { public uint Size,Tick; }
   private struct ReturnFlashInfo { public uint Size;public IntPtr Window;public uint Flags,Count,Timeout; }
  }

@@ -268,83 +268,83 @@ internal sealed partial class MainWindow : Window
       TextButton("BACK", new Rect(250, 444, 140, 18), ShowMediaLibrary, null, "FONT2");
     }
 
-    private void InitializeCleanController()
+    private void InitializeController()
     {
-      _cleanPadTimer = new DispatcherTimer(DispatcherPriority.Background)
+      _padTimer = new DispatcherTimer(DispatcherPriority.Background)
         { Interval = TimeSpan.FromMilliseconds(50) };
-      _cleanPadTimer.Tick += (s, e) => PollCleanController();
-      Deactivated += (s, e) => CleanPadRelease();
+      _padTimer.Tick += (s, e) => PollController();
+      Deactivated += (s, e) => PadRelease();
       PreviewMouseMove += (sender, e) =>
       {
         if (_screen != "preferences")
         {
-          CleanPadHighlight(null);
+          PadHighlight(null);
           return;
         }
         var host = _notice ?? (DependencyObject)_canvas;
         // The mouse only moves the pad highlight on the preferences screen, and only for elements
         // that sit directly in the current notice or the canvas.
-        var hit = _cleanPadHits.FirstOrDefault(h => h.Element == e.OriginalSource &&
+        var hit = _padHits.FirstOrDefault(h => h.Element == e.OriginalSource &&
           h.Element.Parent == host);
-        if (hit != _cleanPadHit) CleanPadHighlight(hit);
+        if (hit != _padHit) PadHighlight(hit);
       };
-      Closed += (s, e) => { _cleanPadTimer.Stop(); CleanPadRelease(); };
-      _cleanPadTimer.Start();
+      Closed += (s, e) => { _padTimer.Stop(); PadRelease(); };
+      _padTimer.Start();
     }
 
-    private void PollCleanController()
+    private void PollController()
     {
       if (!IsActive || !IsVisible || _sessionActive || _sessionPreparing ||
           _nativePreparing || _closing || _noticeIsLoading)
       {
-        CleanPadRelease(); return;
+        PadRelease(); return;
       }
       int active = -1;
-      CleanPad state = default(CleanPad);
+      XInputState state = default(XInputState);
       try
       {
-        if (_cleanPadIndex >= 0 && CleanGetPad((uint)_cleanPadIndex, out state) == 0)
-          active = _cleanPadIndex;
-        else if (_cleanPadIndex >= 0)
+        if (_padIndex >= 0 && XInputGetState((uint)_padIndex, out state) == 0)
+          active = _padIndex;
+        else if (_padIndex >= 0)
         {
           // When a pad is lost, the scan time is reset so the next tick searches all four slots at
           // once.
-          CleanPadRelease(); _cleanPadIndex = -1; _cleanPadScan = DateTime.MinValue; return;
+          PadRelease(); _padIndex = -1; _padScan = DateTime.MinValue; return;
         }
-        else if (DateTime.UtcNow >= _cleanPadScan)
+        else if (DateTime.UtcNow >= _padScan)
         {
           // With no pad attached, slots are probed at most every 250 ms instead of on every 50 ms
           // tick.
-          _cleanPadScan = DateTime.UtcNow.AddMilliseconds(250);
+          _padScan = DateTime.UtcNow.AddMilliseconds(250);
           for (uint i = 0; i < 4; i++)
-            if (CleanGetPad(i, out state) == 0) { active = (int)i; break; }
+            if (XInputGetState(i, out state) == 0) { active = (int)i; break; }
         }
         else return;
       }
-      catch (DllNotFoundException) { CleanPadRelease(); _cleanPadTimer.Stop(); return; }
-      catch (EntryPointNotFoundException) { CleanPadRelease(); _cleanPadTimer.Stop(); return; }
+      catch (DllNotFoundException) { PadRelease(); _padTimer.Stop(); return; }
+      catch (EntryPointNotFoundException) { PadRelease(); _padTimer.Stop(); return; }
       // Without a pad, the preferences screen keeps the highlight that the mouse set.
-      if (active < 0) { if (_screen != "preferences") CleanPadRelease(); return; }
-      if (active != _cleanPadIndex)
+      if (active < 0) { if (_screen != "preferences") PadRelease(); return; }
+      if (active != _padIndex)
       {
-        _cleanPadIndex = active; _cleanPadNeutral = false; _cleanPadPrevious = 0;
+        _padIndex = active; _padNeutral = false; _padPrevious = 0;
       }
-      CleanPadSample(state);
+      PadSample(state);
     }
 
-    private void CleanPadRelease()
+    private void PadRelease()
     {
-      _cleanPadNeutral = false; _cleanPadPrevious = 0; CleanPadHighlight(null);
+      _padNeutral = false; _padPrevious = 0; PadHighlight(null);
     }
 
-    private void CleanPadHighlight(NativeHit hit)
+    private void PadHighlight(NativeHit hit)
     {
-      if (_cleanPadHit != null) FidelityFocus(_cleanPadHit, false);
-      _cleanPadHit = hit;
+      if (_padHit != null) FidelityFocus(_padHit, false);
+      _padHit = hit;
       if (hit != null) FidelityFocus(hit, true);
     }
 
-    private void CleanPadSample(CleanPad s)
+    private void PadSample(XInputState s)
     {
       // Uses the XInput stick dead zones and trigger threshold. Input only counts after the pad
       // has been seen at rest once, so a button already held when the pad is taken over does
@@ -352,10 +352,10 @@ internal sealed partial class MainWindow : Window
       var neutral = s.Buttons == 0 && s.LT < 30 && s.RT < 30 &&
         Math.Abs(s.LX) <= 7849 && Math.Abs(s.LY) <= 7849 &&
         Math.Abs(s.RX) <= 8689 && Math.Abs(s.RY) <= 8689;
-      if (!_cleanPadNeutral)
+      if (!_padNeutral)
       {
-        if (neutral) _cleanPadNeutral = true; // Press capture waits for release.
-        _cleanPadPrevious = 0; return;
+        if (neutral) _padNeutral = true; // Press capture waits for release.
+        _padPrevious = 0; return;
       }
       ushort down = s.Buttons;
       // A stick pushed past 16000 is treated as the matching d-pad bit, so either one can move the
@@ -365,41 +365,41 @@ internal sealed partial class MainWindow : Window
       if (s.LY > 16000) down |= 0x1;
       else if (s.LY < -16000) down |= 0x2;
       // Only bits that were up on the previous sample count, so holding a button fires it once.
-      ushort press = (ushort)(down & ~_cleanPadPrevious);
-      _cleanPadPrevious = down;
+      ushort press = (ushort)(down & ~_padPrevious);
+      _padPrevious = down;
       if (press == 0) return;
       // B is handled even while video plays. Every other input is ignored during playback.
-      if ((press & 0x2000) != 0) { CleanPadBack(); return; }
+      if ((press & 0x2000) != 0) { PadBack(); return; }
       if (_videoLayer != null || _cinematicEventActive || _chapterSequenceActive) return;
       var host = (DependencyObject)_notice ?? _canvas;
-      var hits = _cleanPadHits.Where(h => h.Action != null &&
+      var hits = _padHits.Where(h => h.Action != null &&
         h.Element.IsEnabled && h.Element.Parent == host).ToList();
       if (hits.Count == 0) return;
-      if (_cleanPadHit == null || !hits.Contains(_cleanPadHit)) { CleanPadHighlight(hits[0]); return; }
+      if (_padHit == null || !hits.Contains(_padHit)) { PadHighlight(hits[0]); return; }
       int dx = (press & 0x8) != 0 ? 1 : (press & 0x4) != 0 ? -1 : 0;
       int dy = (press & 0x2) != 0 ? 1 : (press & 0x1) != 0 ? -1 : 0;
       if (dx != 0 || dy != 0)
       {
-        var origin = new Point(_cleanPadHit.Rect.X + _cleanPadHit.Rect.Width / 2,
-          _cleanPadHit.Rect.Y + _cleanPadHit.Rect.Height / 2);
+        var origin = new Point(_padHit.Rect.X + _padHit.Rect.Width / 2,
+          _padHit.Rect.Y + _padHit.Rect.Height / 2);
         // Candidates must lie ahead in the pressed direction. Sideways offset counts three times
         // as much as distance. Moving right, a target 100 ahead and 10 off scores 130 and wins
         // over one 40 ahead and 50 off, which scores 190.
-        var next = hits.Where(h => h != _cleanPadHit)
+        var next = hits.Where(h => h != _padHit)
           .Select(h => new { Hit = h, X = h.Rect.X + h.Rect.Width / 2 - origin.X,
             Y = h.Rect.Y + h.Rect.Height / 2 - origin.Y })
           .Where(h => dx * h.X + dy * h.Y > 1)
           .OrderBy(h => Math.Abs(dx != 0 ? h.Y : h.X) * 3 +
             Math.Abs(dx != 0 ? h.X : h.Y)).FirstOrDefault();
-        if (next != null) CleanPadHighlight(next.Hit);
+        if (next != null) PadHighlight(next.Hit);
         return;
       }
       if ((press & 0x1000) != 0)
       {
         // The hit is taken before the release clears it. The release comes before the action, so a
         // screen the action builds starts with no highlight.
-        var hit = _cleanPadHit;
-        CleanPadRelease();
+        var hit = _padHit;
+        PadRelease();
         PlayEffect("GM_69.WAV");
         hit.Action();
       }
@@ -409,9 +409,9 @@ internal sealed partial class MainWindow : Window
     /// Order matters: the running event, then video, then the notice, then the screen, then the
     /// main menu. A loading notice swallows Back.
     /// </summary>
-    private void CleanPadBack()
+    private void PadBack()
     {
-      CleanPadRelease();
+      PadRelease();
       if (_cinematicEventActive) { AbortCinematicEvent(true); return; }
       if (_videoLayer != null) { FinishVideo(); return; }
       if (_notice != null) { if (!_noticeIsLoading) CloseNotice(); return; }
@@ -420,14 +420,14 @@ internal sealed partial class MainWindow : Window
       if (!_sessionActive) Navigate("main-menu");
     }
 
-    private async Task CompleteCleanCampaignReturn()
+    private async Task CompleteCampaignReturn()
     {
       Dictionary<string, object> result = null;
       try
       {
       _sessionPreparing = true;
       ShowLoading("MISSION RETURN", "Reading the admitted native return...");
-      result = await CleanWorker(Quote(Path.Combine(_root, "c65/hangar.py")) + " debrief --session " + Quote(_sessionId));
+      result = await RunWorker(Quote(Path.Combine(_root, "c65/hangar.py")) + " debrief --session " + Quote(_sessionId));
       }
       catch (Exception) { }
       finally { _sessionPreparing = false; }
@@ -442,17 +442,17 @@ internal sealed partial class MainWindow : Window
           if (cinematicReturn != null && Num(cinematicReturn, "nativeEndState", 0) == 2)
           {
             // Returns only when the debrief started. The resume then waits for CONTINUE.
-            if (BeginCleanDebrief(result, ResumeAfterCleanDebrief)) return;
+            if (BeginDebrief(result, ResumeAfterDebrief)) return;
             unavailable = "The native debrief was not presented again.";
           }
         }
         catch (Exception) { unavailable =
           "Native debrief unavailable. The admitted result was not applied again."; }
       }
-      await ResumeAfterCleanReturn(unavailable);
+      await ResumeAfterReturn(unavailable);
     }
 
-    private bool BeginCleanDebrief(Dictionary<string, object> result,
+    private bool BeginDebrief(Dictionary<string, object> result,
       Action resume)
     {
       var cinematicReturn = Map(result, "cinematicReturn");
@@ -462,7 +462,7 @@ internal sealed partial class MainWindow : Window
           Str(cinematicReturn, "sessionId", "") != _sessionId ||
           Str(cinematicReturn, "eventKey", "") != "return:" + _sessionId ||
           Num(cinematicReturn, "nativeEndState", 0) != 2 ||
-          _presentedCleanReturn == _sessionId)
+          _presentedReturn == _sessionId)
         return false;
       var journal = ReadCinematicJournal();
       if (journal.ContainsKey(Str(cinematicReturn, "eventKey", ""))) return false;
@@ -471,39 +471,39 @@ internal sealed partial class MainWindow : Window
       _cinematicReturn = cinematicReturn;
       BindMissionReport(Map(result, "missionReport"));
       if (_missionReport == null) { _cinematicReturn = null; return false; }
-      _presentedCleanReturn = _sessionId;
-      _completeCleanDebrief = resume;
-      try { PlayCinematicReturn(ShowCleanDebriefReport); }
-      catch (Exception) { ShowCleanDebriefReport(); ShowNotice("MEDIA UNAVAILABLE",
+      _presentedReturn = _sessionId;
+      _completeDebrief = resume;
+      try { PlayCinematicReturn(ShowDebriefReport); }
+      catch (Exception) { ShowDebriefReport(); ShowNotice("MEDIA UNAVAILABLE",
         "The verified Mission Report is shown without video."); }
       return true;
     }
 
-    private void ShowCleanDebriefReport()
+    private void ShowDebriefReport()
     {
       if (!TryDrawMissionReport())
       {
         ResetScreen("results", "briefing-constructor.png");
         DrawParagraph("Native Mission Report unavailable. The admitted result has been retained.", new Rect(25, 310, 585, 90), "FONT2", 41);
       }
-      TextButton("CONTINUE", new Rect(458, 443, 150, 20), FinishCleanDebrief, null, "FONT2");
+      TextButton("CONTINUE", new Rect(458, 443, 150, 20), FinishDebrief, null, "FONT2");
     }
 
-    private void FinishCleanDebrief()
+    private void FinishDebrief()
     {
-      if (_cinematicEventActive || _completeCleanDebrief == null) return;
+      if (_cinematicEventActive || _completeDebrief == null) return;
       // The action is cleared before it runs, so a second CONTINUE cannot resume twice.
-      var action = _completeCleanDebrief; _completeCleanDebrief = null;
+      var action = _completeDebrief; _completeDebrief = null;
       _missionReport = null; _nativeResults = null; _resultFresh = false;
       action();
     }
 
-    private async void ResumeAfterCleanDebrief()
+    private async void ResumeAfterDebrief()
     {
-      await ResumeAfterCleanReturn(null);
+      await ResumeAfterReturn(null);
     }
 
-    private async Task ResumeAfterCleanReturn(string unavailable)
+    private async Task ResumeAfterReturn(string unavailable)
     {
       ShowMain();
       if (!await PrepareCampaignResume(false, null, 0) || _closing) return;
@@ -517,7 +517,7 @@ internal sealed partial class MainWindow : Window
     /// top, right, bottom. When no pixel reaches the threshold, left equals the width and right is
     /// -1.
     /// </summary>
-    private int[] CleanPixelExtent(BitmapSource bitmap)
+    private int[] PixelExtent(BitmapSource bitmap)
     {
         int width = bitmap.PixelWidth, height = bitmap.PixelHeight;
         int left = width, top = height, right = -1, bottom = -1;
@@ -536,7 +536,7 @@ internal sealed partial class MainWindow : Window
         return new[] { left, top, right, bottom };
     }
 
-    private void ValidateCleanUserRoot()
+    private void ValidateUserRoot()
     {
         // Trailing backslashes are trimmed so both forms of the same folder compare equal.
         string canonical = Path.GetFullPath(_root).TrimEnd('\\');

@@ -19,14 +19,14 @@ namespace EarthSiege2.Resurrection {
   string _userRoot,_campaignId="",_screen,_nativeMission,_missionPane="briefing",_beforeMedia,_beforeXboxHelp,_cinematicPlaybackExit,_registrationName="";
   readonly Canvas _canvas=new Canvas{Width=640,Height=480,ClipToBounds=true,Background=Brushes.Black};
   readonly JavaScriptSerializer _json=new JavaScriptSerializer{MaxJsonLength=int.MaxValue};
-  readonly List<NativeHit> _hits=new List<NativeHit>(),_cleanPadHits=new List<NativeHit>();
+  readonly List<NativeHit> _hits=new List<NativeHit>(),_padHits=new List<NativeHit>();
   readonly Dictionary<string,BitmapSource> _texts=new Dictionary<string,BitmapSource>(),_imageFiles=new Dictionary<string,BitmapSource>();
   readonly Dictionary<string,Dictionary<string,object>> _fontMetrics=new Dictionary<string,Dictionary<string,object>>();
   readonly Dictionary<string,MediaPlayer> _effects=new Dictionary<string,MediaPlayer>(StringComparer.OrdinalIgnoreCase);
   readonly HashSet<string> _audioOpened=new HashSet<string>();
   readonly List<int> _armoryVisible=new List<int>();
   // -1: no pad, no bay, no armory row and no proposed save name yet.
-  int _cleanPadIndex=-1,_hangarIndex=-1,_armoryIdent=-1,_saveNameSlot=-1,_scrapQuantity=1,_briefingVisit;
+  int _padIndex=-1,_hangarIndex=-1,_armoryIdent=-1,_saveNameSlot=-1,_scrapQuantity=1,_briefingVisit;
   EventHandler _openingRendering;
 
   /// <summary>
@@ -34,12 +34,12 @@ namespace EarthSiege2.Resurrection {
   /// screen handlers on KeyDown, after the notice scroller and the map's PreviewKeyDown.
   /// </summary>
   public MainWindow() {
-   _userRoot=BetaPaths.Data(_root);ValidateCleanUserRoot();LoadPrivateSettings();
+   _userRoot=BetaPaths.Data(_root);ValidateUserRoot();LoadPrivateSettings();
    // The layout file's name is not settled by the code; layout.json beside the native UI art is the plainest.
    _layout=ReadMap(NativePath("layout.json"));
    Title="EarthSiege II: Resurrection";Background=Brushes.Black;WindowState=WindowState.Maximized;
    Content=_viewport=new Grid{Background=Brushes.Black,Children={new Viewbox{Stretch=Stretch.Uniform,Child=_canvas}}};
-   InitializeCleanController();InitializeAudio();
+   InitializeController();InitializeAudio();
    KeyDown+=(s,e)=>{if(!e.Handled)e.Handled=PreferenceShortcut(e.Key)||FidelityKey(e.Key)||NativeSaveKey(e.Key)||RegistrationKey(e.Key)||ArmoryKey(e.Key)||GlobalKey(e.Key);};
    TextInput+=(s,e)=>{NativeSaveText(e.Text);RegistrationText(e.Text);};
    MouseWheel+=NativeWheel;
@@ -51,7 +51,7 @@ namespace EarthSiege2.Resurrection {
   /// from the main menu and the service bay screens but save, which their BACK can return to
   /// without losing state. Like the pad, no key acts while a session or a job runs.
   /// </summary>
-  bool GlobalKey(Key key){if(_sessionActive||_sessionPreparing||_nativePreparing||_closing||_noticeIsLoading)return false;if(key==Key.Escape){CleanPadBack();return true;}if((key!=Key.F1&&key!=Key.F2)||_notice!=null||_screen=="save"||!(TabScreens.ContainsValue(_screen)||_screen=="service-bay"))return false;if(key==Key.F1)ShowXboxControls(0);else Navigate("media");return true;}
+  bool GlobalKey(Key key){if(_sessionActive||_sessionPreparing||_nativePreparing||_closing||_noticeIsLoading)return false;if(key==Key.Escape){PadBack();return true;}if((key!=Key.F1&&key!=Key.F2)||_notice!=null||_screen=="save"||!(TabScreens.ContainsValue(_screen)||_screen=="service-bay"))return false;if(key==Key.F1)ShowXboxControls(0);else Navigate("media");return true;}
 
   /// <summary>
   /// The readers below fall back when the map, the key or the value is missing, so optional

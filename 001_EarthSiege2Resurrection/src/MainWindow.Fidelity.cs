@@ -174,7 +174,7 @@ namespace EarthSiege2.Resurrection
             {
                 return false;
             }
-            var enabled = _cleanPadHits.Where(delegate(NativeHit h)
+            var enabled = _padHits.Where(delegate(NativeHit h)
             {
                 // Candidates are enabled actions on the notice when one is shown, otherwise on the
                 // main canvas. This keeps focus inside an open notice.
@@ -188,21 +188,21 @@ namespace EarthSiege2.Resurrection
             {
                 // Tab wraps around. With nothing focused, Tab picks the first hit ((-1+1) % n) and
                 // Shift+Tab the last ((0-1+n) % n, so 4 when n is 5).
-                int current = _cleanPadHit == null ? -1 : enabled.IndexOf(_cleanPadHit);
+                int current = _padHit == null ? -1 : enabled.IndexOf(_padHit);
                 if (current < 0)
                 {
                     current = shift ? 0 : -1;
                 }
                 int step = shift ? -1 : 1;
-                CleanPadHighlight(enabled[(current + step + enabled.Count) % enabled.Count]);
+                PadHighlight(enabled[(current + step + enabled.Count) % enabled.Count]);
                 return true;
             }
             // Return fires only if the highlighted hit is still a candidate. The hit is held in a
             // local, released, and then invoked.
-            if (key == Key.Return && _cleanPadHit != null && enabled.Contains(_cleanPadHit))
+            if (key == Key.Return && _padHit != null && enabled.Contains(_padHit))
             {
-                var hit = _cleanPadHit;
-                CleanPadRelease();
+                var hit = _padHit;
+                PadRelease();
                 PlayEffect("GM_69.WAV");
                 hit.Action();
                 return true;
@@ -220,11 +220,11 @@ namespace EarthSiege2.Resurrection
             }
             // The arrow is fed as a fresh press from neutral. The real pad's neutral and
             // previous-button state are saved and restored around it.
-            bool neutral = _cleanPadNeutral;
-            ushort previous = _cleanPadPrevious;
-            _cleanPadNeutral = true; _cleanPadPrevious = 0;
-            CleanPadSample(new CleanPad { Buttons = direction });
-            _cleanPadNeutral = neutral; _cleanPadPrevious = previous;
+            bool neutral = _padNeutral;
+            ushort previous = _padPrevious;
+            _padNeutral = true; _padPrevious = 0;
+            PadSample(new XInputState { Buttons = direction });
+            _padNeutral = neutral; _padPrevious = previous;
             return true;
         }
 

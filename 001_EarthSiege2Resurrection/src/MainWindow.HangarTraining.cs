@@ -17,7 +17,7 @@ namespace EarthSiege2.Resurrection {
             int bay = (int)Num(selected, "index", 0); string revision = Str(_savedOverview, "revision", "");
             bool consumed = false;
             ShowNotice("STRIP WEAPONS", "Strip current loadout from HERC?");
-            ConfirmC68(() => {
+            ConfirmYesNo(() => {
                 // The callback may fire more than once; only the first call proceeds.
                 if (consumed) return;
                 consumed = true;
@@ -87,13 +87,13 @@ namespace EarthSiege2.Resurrection {
             bool ready = hangarHerc != null && Num(hangarHerc, "status", 0) == 100;
             // The armory screen has no squad panel.
             if (screen != "armory") DrawOriginalSquad(h, hangarHerc, screen);
-            if (screen == "repair") return DrawC68Repair(h, hangarHerc, ready);
+            if (screen == "repair") return DrawRepair(h, hangarHerc, ready);
             if (screen == "weapons") {
                 if (hangarHerc == null) { DrawParagraph("Select a completed HERC.", new Rect(255, 180, 320, 30)); return true; }
                 DrawFaithfulWeapons(h, hangarHerc, ready);
             } else if (screen == "build") DrawNativeBuild(h, hangarHerc);
             else if (screen == "crew") DrawCrew(h, hangarHerc, ready);
-            else if (screen == "armory") return DrawC68Armory(h);
+            else if (screen == "armory") return DrawArmory(h);
             return true;
         }
 
@@ -224,7 +224,7 @@ namespace EarthSiege2.Resurrection {
             if (!CleanPermission()) { ShowNotice("MISSION NOT AVAILABLE", "Open EarthSiege II: Resurrection from its installed shortcut."); return; }
             _independentTask = PrepareIndependent(mode);
             // The session starts only after preparation succeeded and the window is not closing.
-            if (await _independentTask && !_closing) StartCleanSession(false);
+            if (await _independentTask && !_closing) StartSession(false);
         }
 
         private async System.Threading.Tasks.Task<bool> PrepareIndependent(string mode) {
@@ -233,7 +233,7 @@ namespace EarthSiege2.Resurrection {
             try {
                 string arguments = IndependentService("prepare --mode " + mode);
                 if (mode == "training") arguments += " --index " + _trainingIndex + " " + TrainingArguments();
-                var result = await CleanWorker(arguments); if (_closing) return false;
+                var result = await RunWorker(arguments); if (_closing) return false;
                 var p = Map(result, "preparation"); _activeMode = mode; _preparedId = Str(p, "preparationId", ""); _nativeMission = Str(p, "missionId", ""); _nativeState = Str(p, "stateId", "");
                 if (!IndependentInputsValid()) throw new InvalidDataException("Independent inputs failed verification");
                 _instantFacts = Map(p, "facts"); _selectedMission = true; CloseNotice();
@@ -278,7 +278,7 @@ namespace EarthSiege2.Resurrection {
             try {
                 // Settings are fetched once; later visits reuse the in-memory values, including
                 // unsaved edits.
-                if (_trainingSettings == null) _trainingSettings = Map(await CleanWorker(IndependentService("status")), "settings"); if (_closing) return false;
+                if (_trainingSettings == null) _trainingSettings = Map(await RunWorker(IndependentService("status")), "settings"); if (_closing) return false;
                 DrawTraining();
                 return true;
             }
@@ -291,7 +291,7 @@ namespace EarthSiege2.Resurrection {
             _nativePreparing = true;
             // Settings are saved before returning to the main menu. The trailing space separates
             // the action from the arguments.
-            try { await CleanWorker(IndependentService("preferences ") + TrainingArguments()); if (!_closing) ShowMain(); }
+            try { await RunWorker(IndependentService("preferences ") + TrainingArguments()); if (!_closing) ShowMain(); }
             catch (Exception ex) { ShowNotice("TRAINING PARAMETERS", ex.Message); }
             finally { _nativePreparing = false; }
         }
@@ -341,6 +341,6 @@ namespace EarthSiege2.Resurrection {
         /// <summary>
         /// Only looks at hits on the top surface: the notice if one is open, else the main canvas.
         /// </summary>
-        private void PreferenceFocus(string caption) { var h = _cleanPadHits.FirstOrDefault(x => x.Name == caption && x.Element.Parent == (UIElement)(_notice ?? _canvas)); if (h != null) CleanPadHighlight(h); }
+        private void PreferenceFocus(string caption) { var h = _padHits.FirstOrDefault(x => x.Name == caption && x.Element.Parent == (UIElement)(_notice ?? _canvas)); if (h != null) PadHighlight(h); }
     }
 }

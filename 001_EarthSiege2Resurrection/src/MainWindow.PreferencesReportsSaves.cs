@@ -46,12 +46,12 @@ namespace EarthSiege2.Resurrection {
                 Image img = new Image { Source = PreferenceChecked(o) ? _prefOn : _prefOff, Width = r.Width, Height = r.Height, Stretch = Stretch.None, IsHitTestVisible = false };
                 Canvas.SetLeft(img, r.X); Canvas.SetTop(img, r.Y); _canvas.Children.Add(img);
                 NativeHit box = Hit(caption, r, () => SelectPreference(o), null, null, "GM_69.WAV");
-                box.Element.MouseEnter += (s, e) => { if (_notice == null) CleanPadHighlight(box); };
+                box.Element.MouseEnter += (s, e) => { if (_notice == null) PadHighlight(box); };
             }
             foreach (string label in new[] { FidelityString(267), FidelityString(268) }) {
                 Rect r = RectOf(rows.Single(x => Str(x, "text", "") == label)["absoluteRect"]);
                 TextButton(label, r, () => FinishPreferences(label == FidelityString(268)), null, "FONT2");
-                NativeHit button = _hits.Last(); button.Element.MouseEnter += (s, e) => { if (_notice == null) CleanPadHighlight(button); };
+                NativeHit button = _hits.Last(); button.Element.MouseEnter += (s, e) => { if (_notice == null) PadHighlight(button); };
             }
             if (focus != null) PreferenceFocus(focus);
         }
@@ -305,7 +305,7 @@ namespace EarthSiege2.Resurrection {
             // Saving over an occupied slot waits for confirmation.
             if (!_restoreSlot && Flag(slot, "available", false)) {
                 ShowNotice("SAVE", "Replace this occupied saved game?");
-                ConfirmC68(() => BeginNativeSlot());
+                ConfirmYesNo(() => BeginNativeSlot());
                 return;
             }
             BeginNativeSlot();

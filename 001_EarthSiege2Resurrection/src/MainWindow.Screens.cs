@@ -11,7 +11,7 @@ using System.Windows.Media.Imaging;
 
 namespace EarthSiege2.Resurrection {
  internal sealed partial class MainWindow : Window {
-  void StartNativeSession(bool fixture){StartCleanSession(fixture);}
+  void StartNativeSession(bool fixture){StartSession(fixture);}
   void StartTrainingMission(){BeginIndependent("training");}
   void SetNativeMode(bool restore){if(restore)ShowRestoreSlots();else ShowSaveSlots();}
   void SelectNativeSlot(int slot){_saveSlot=slot;DrawNativeSaves();}
@@ -40,7 +40,7 @@ namespace EarthSiege2.Resurrection {
   /// CONTINUE finishes a pending debrief or returns to the bay or the main menu.
   /// </summary>
   void ShowNativeResults(){if(!TryDrawMissionReport()){ResetScreen("results","briefing-constructor.png");AddTabs(null);DrawParagraph(_sessionError??_campaignReturnMessage??"No verified native result is available.",new Rect(25,310,585,90));}
-   TextButton("CONTINUE",new Rect(458,443,150,20),()=>{if(_completeCleanDebrief!=null){FinishCleanDebrief();return;}_missionReport=null;_nativeResults=null;_resultFresh=false;if(_activeMode=="campaign")ShowBay();else ReturnIndependent();},null,"FONT2");}
+   TextButton("CONTINUE",new Rect(458,443,150,20),()=>{if(_completeDebrief!=null){FinishDebrief();return;}_missionReport=null;_nativeResults=null;_resultFresh=false;if(_activeMode=="campaign")ShowBay();else ReturnIndependent();},null,"FONT2");}
   /// <summary>
   /// Reopens the pinned preparation with the campaign's current status, never with continue,
   /// which would prepare a new one.
@@ -58,10 +58,10 @@ namespace EarthSiege2.Resurrection {
   /// </summary>
   void OfferSierraRetry(){var refusal=ReadMap(Path.Combine(_sessionFolder,"graphics-refused.json"));
    ShowNotice("GRAPHICS REFUSED",Str(refusal,"error","The original renderer refused this display mode.")+" Retry with the compatible graphics choice?");
-   ConfirmC68(async delegate{if(_nativePreparing||_sessionActive||_sessionPreparing)return;_nativePreparing=true;
-    try{await CleanWorker(Quote(BetaPaths.Runtime(_root,"graphics_choice.py"))+" retry --session "+Quote(_sessionId));}
+   ConfirmYesNo(async delegate{if(_nativePreparing||_sessionActive||_sessionPreparing)return;_nativePreparing=true;
+    try{await RunWorker(Quote(BetaPaths.Runtime(_root,"graphics_choice.py"))+" retry --session "+Quote(_sessionId));}
     catch(Exception ex){RecordError(ex);ShowNotice("GRAPHICS",ex.Message);return;}finally{_nativePreparing=false;}
-    StartCleanSession(false);});}
+    StartSession(false);});}
 
   /// <summary>
   /// The map is loaded once per preparation and kept across redraws of the briefing, so scrolling
@@ -108,7 +108,7 @@ namespace EarthSiege2.Resurrection {
   bool RegistrationKey(Key key){if(_screen!="registration"||_notice!=null||_nativePreparing)return false;
    if(key==Key.Back){if(_registrationName.Length>0)_registrationName=_registrationName.Substring(0,_registrationName.Length-1);DrawPilotRegistration();return true;}
    if(key==Key.Up||key==Key.Down){_registrationSkill=Math.Max(0,Math.Min(RegistrationSkills.Length-1,_registrationSkill+(key==Key.Down?1:-1)));DrawPilotRegistration();return true;}
-   if(key==Key.Enter&&_cleanPadHit==null){if(_registrationName.Trim().Length>0)AcceptPilotRegistration();return true;}
+   if(key==Key.Enter&&_padHit==null){if(_registrationName.Trim().Length>0)AcceptPilotRegistration();return true;}
    return false;}
   void RegistrationText(string input){if(_screen!="registration"||_notice!=null||_nativePreparing||!NativeNameFits(_registrationName+input))return;_registrationName+=input;DrawPilotRegistration();}
  }

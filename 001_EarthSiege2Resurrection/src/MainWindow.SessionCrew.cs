@@ -16,7 +16,7 @@ namespace EarthSiege2.Resurrection
 {
     internal sealed partial class MainWindow : Window
     {
-        async Task<Dictionary<string, object>> CleanWorker(string arguments)
+        async Task<Dictionary<string, object>> RunWorker(string arguments)
         {
             string script = null;
             string service = "frontend_store.py";
@@ -74,7 +74,7 @@ namespace EarthSiege2.Resurrection
             finally{_preparationProcess=null;}
         }
 
-        async void StartCleanSession(bool fixture)
+        async void StartSession(bool fixture)
         {
             if (_sessionActive || _sessionPreparing) return;
             // Fixture runs are always refused.
@@ -190,7 +190,7 @@ namespace EarthSiege2.Resurrection
                     OfferSierraRetry();
                 }
                 else if (mode!="campaign"){ReturnIndependent();if(_sessionError!=null)ShowNotice("MISSION STOPPED",_sessionError);}
-                else if (_sessionError==null)await CompleteCleanCampaignReturn();else{ShowBay();ShowNotice("MISSION STOPPED",_sessionError);}
+                else if (_sessionError==null)await CompleteCampaignReturn();else{ShowBay();ShowNotice("MISSION STOPPED",_sessionError);}
                 UpdateMusic();
                 // Waiters get true only for a restored session with no error and no terrain
                 // refusal.

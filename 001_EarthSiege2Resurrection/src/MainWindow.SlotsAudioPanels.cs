@@ -32,7 +32,7 @@ namespace EarthSiege2.Resurrection
                 _saveSlot = Math.Max(0,Math.Min(9,_saveSlot + (key == Key.Down ? 1 : -1)));
                 DrawNativeSaves(); return true;
             }
-            if (key == Key.Enter && _cleanPadHit == null)
+            if (key == Key.Enter && _padHit == null)
             {
                 // Restoring needs a listed slot that can be restored, and saving needs a non-empty
                 // name. Enter is consumed even when neither condition holds.
@@ -173,7 +173,7 @@ namespace EarthSiege2.Resurrection
             {
                 if (createNew)
                 {
-                    var created = await CleanWorker(Quote(BetaPaths.Runtime(_root,"frontend_store.py")) + " campaigns create --pilot-name " + Quote(pilotName) + " --pilot-skill " + pilotSkill);
+                    var created = await RunWorker(Quote(BetaPaths.Runtime(_root,"frontend_store.py")) + " campaigns create --pilot-name " + Quote(pilotName) + " --pilot-skill " + pilotSkill);
                     // Each await may overlap window closing, so work stops once closing is set.
                     if (_closing) return false; UseCampaign(Str(created,"campaignId"));
                 }

@@ -108,7 +108,7 @@ namespace EarthSiege2.Resurrection {
                 e.Handled = true;
             }
         }
-        Task<Dictionary<string, object>> RunPreparationWorker(string arguments) { return CleanWorker(arguments); }
+        Task<Dictionary<string, object>> RunPreparationWorker(string arguments) { return RunWorker(arguments); }
         Color Palette(int index) {
             // Weapons, repair, build, armory and crew draw with the arming palette. Colour keys
             // are decimal strings, so the index is formatted culture-invariantly.
@@ -205,7 +205,7 @@ namespace EarthSiege2.Resurrection {
             // Only base-canvas hits go into _hits, which ResetScreen clears, but every hit is
             // registered for pad navigation.
             if (target == null) _hits.Add(hit);
-            _cleanPadHits.Add(hit);
+            _padHits.Add(hit);
             return hit;
         }
         void TextButton(string text, Rect rect, Action action, string tooltip = null, string font = "FONT2", Canvas target = null) {
@@ -213,7 +213,7 @@ namespace EarthSiege2.Resurrection {
         }
         void ResetScreen(string screen, string image) {
             // Pad focus is released before its hit list is emptied.
-            CleanPadRelease(); _cleanPadHits.Clear();
+            PadRelease(); _padHits.Clear();
             StopTacticalClock();
             AbortCinematicEvent(false); StopOpening(); StopVideo();
             // Everything from the previous screen, notice included, is dropped before the
@@ -226,7 +226,7 @@ namespace EarthSiege2.Resurrection {
             // An active session blocks navigation with a notice, while a debrief or chapter
             // sequence blocks it silently.
             if (_sessionActive) { ShowNotice("MISSION ACTIVE", "A DBSIM session owns the engine. Wait for its confirmed return."); return; }
-            if (_completeCleanDebrief != null) { return; }
+            if (_completeDebrief != null) { return; }
             if (_chapterSequenceActive) { return; }
             if (screen == "main-menu") ShowMain();
             else if (screen == "service-bay") ShowBay();
@@ -333,9 +333,9 @@ namespace EarthSiege2.Resurrection {
         internal void ShowNotice(string title, string text) {
             // The loading state comes from the flag ShowLoading sets around this call.
             CloseNotice(); _noticeIsLoading = _drawProgressNotice;
-            CleanPadRelease();
+            PadRelease();
             // Preserve the stable base title tabs; temporary modal controls carry a different Canvas parent.
-            _cleanPadHits.RemoveAll(h => !ReferenceEquals(h.Element.Parent, _canvas));
+            _padHits.RemoveAll(h => !ReferenceEquals(h.Element.Parent, _canvas));
             // This full-size translucent canvas covers the screen, and because it has a background
             // it takes clicks meant for the controls beneath.
             _notice = new Canvas { Width = 640, Height = 480, Background = new SolidColorBrush(Color.FromArgb(80, 0, 0, 0)) };
@@ -350,10 +350,10 @@ namespace EarthSiege2.Resurrection {
             else TextButton("ACCEPT", new Rect(272, 287, 96, 16), CloseNotice, target: _notice);
         }
         void CloseNotice() {
-            CleanPadRelease();
+            PadRelease();
             // This uses the same pruning as ShowNotice: pad hits on the notice canvas are dropped
             // and base-canvas hits stay.
-            _cleanPadHits.RemoveAll(h => !ReferenceEquals(h.Element.Parent, _canvas));
+            _padHits.RemoveAll(h => !ReferenceEquals(h.Element.Parent, _canvas));
             _scrapQuantityEditing = false;
             if (_notice != null) _canvas.Children.Remove(_notice);
             _notice = null; _noticeIsLoading = false; _noticeScroll = null; _noticeLines = null;
