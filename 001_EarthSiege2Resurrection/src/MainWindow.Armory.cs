@@ -173,13 +173,13 @@ void ArmoryFrame(Rect r, Brush fill) { var b=new Border{Width=r.Width,Height=r.H
 void ArmorySelect(int id) { _armoryIdent=id; ShowManagement("armory"); }
 void ArmoryScroll(int direction) {
 // Offset stays between 0 and the last item; an empty list keeps it at 0.
-var items=ArmoryItems(); _armoryOffset=System.Math.Max(0,System.Math.Min(System.Math.Max(0,items.Length-1),_armoryOffset+direction)); ShowManagement("armory");
+var items=ArmoryItems(); _armoryOffset=Math.Max(0,Math.Min(Math.Max(0,items.Length-1),_armoryOffset+direction)); ShowManagement("armory");
 }
 void ArmoryMove(int direction) {
 var items=ArmoryItems(); if (items.Length==0) return;
 // An ident not in the list gives -1, which the clamp below turns into the first row for either
 // direction.
-int ordinal=System.Array.FindIndex(items,x=>Num(x,"ident",0)==_armoryIdent);
+int ordinal=Array.FindIndex(items,x=>Num(x,"ident",0)==_armoryIdent);
 ordinal=Math.Max(0,Math.Min(items.Length-1,ordinal+direction));
 int selected=(int)Num(items[ordinal],"ident",0);
 // The list only scrolls when the new selection is off the visible rows, and then it goes to the

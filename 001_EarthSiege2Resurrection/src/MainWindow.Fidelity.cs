@@ -105,7 +105,7 @@ namespace EarthSiege2.Resurrection
             if (outline.HasValue)
             {
                 // The fill is inset 1 px on every side so it never covers the frame lines.
-                var fill = new System.Windows.Controls.Border { Width = outline.Value.Width - 2, Height = outline.Value.Height - 2, Background = System.Windows.Media.Brushes.Black, IsHitTestVisible = false };
+                var fill = new Border { Width = outline.Value.Width - 2, Height = outline.Value.Height - 2, Background = Brushes.Black, IsHitTestVisible = false };
                 Canvas.SetLeft(fill, rect.X + 1); Canvas.SetTop(fill, rect.Y + 1); (target ?? _canvas).Children.Add(fill);
             }
             Image label = DrawText(text, rect, font, action != null && !muted ? 41 : 38, true, target);
@@ -154,7 +154,7 @@ namespace EarthSiege2.Resurrection
             }
             else
             {
-                hit.Element.BorderBrush = focused ? System.Windows.Media.Brushes.LightGray : null;
+                hit.Element.BorderBrush = focused ? Brushes.LightGray : null;
                 hit.Element.BorderThickness = new Thickness(focused ? 1 : 0);
             }
         }
@@ -429,7 +429,7 @@ namespace EarthSiege2.Resurrection
             _noticeLines = lines.Select(delegate(string item) { return new NoticeLine { Text = item, Ink = NoticeInk(TextImage(item, "FONT2", 41)) }; }).ToList();
             // At least one row counts as visible even in a very short area.
             _noticeVisibleRows = Math.Max(1, (int)area.Height / _noticePitch);
-            Canvas host = new Canvas { Width = width, Height = overflow ? lines.Count * _noticePitch : area.Height, ClipToBounds = true, Background = System.Windows.Media.Brushes.Transparent };
+            Canvas host = new Canvas { Width = width, Height = overflow ? lines.Count * _noticePitch : area.Height, ClipToBounds = true, Background = Brushes.Transparent };
             double originY = 0;
             if (!overflow)
             {
@@ -464,7 +464,7 @@ namespace EarthSiege2.Resurrection
             }
             // The viewer height is a whole number of rows, so no partial row shows. Pixel
             // scrolling (CanContentScroll false) lets the row-aligned offsets apply exactly.
-            _noticeScroll = new ScrollViewer { Width = width, Height = _noticeVisibleRows * _noticePitch, Content = host, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Hidden, CanContentScroll = false, Focusable = true, Background = System.Windows.Media.Brushes.Transparent };
+            _noticeScroll = new ScrollViewer { Width = width, Height = _noticeVisibleRows * _noticePitch, Content = host, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Hidden, CanContentScroll = false, Focusable = true, Background = Brushes.Transparent };
             Canvas.SetLeft(_noticeScroll, area.X); Canvas.SetTop(_noticeScroll, area.Y + Math.Floor((area.Height - _noticeScroll.Height) / 2));
             _notice.Children.Add(_noticeScroll);
             _noticeScroll.PreviewMouseWheel += delegate(object sender, MouseWheelEventArgs e)

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Controls;
@@ -12,7 +13,7 @@ using System.Windows.Media;
 
 namespace EarthSiege2.Resurrection {
     internal sealed partial class MainWindow : Window {
-        private void ConfirmStripWeapons(System.Collections.Generic.Dictionary<string, object> selected) {
+        private void ConfirmStripWeapons(Dictionary<string, object> selected) {
             if (_nativePreparing || _sessionPreparing || _sessionActive || _closing || !Flag(selected, "stripWeaponsAllowed", false)) return;
             int bay = (int)Num(selected, "index", 0); string revision = Str(_savedOverview, "revision", "");
             bool consumed = false;
@@ -28,11 +29,11 @@ namespace EarthSiege2.Resurrection {
             });
         }
 
-        private void DrawFaithfulWeapons(System.Collections.Generic.Dictionary<string, object> h, System.Collections.Generic.Dictionary<string, object> selected, bool ready) {
+        private void DrawFaithfulWeapons(Dictionary<string, object> h, Dictionary<string, object> selected, bool ready) {
             Border frame = new Border { Width = 386, Height = 379, Background = Brushes.Black };
             Canvas.SetLeft(frame, 245); Canvas.SetTop(frame, 64);
             _canvas.Children.Add(frame);
-            System.Collections.Generic.Dictionary<string, object>[] slots = Rows(selected, "equipment").ToArray();
+            Dictionary<string, object>[] slots = Rows(selected, "equipment").ToArray();
             if (slots.Length == 0) return;
             // The slot count can shrink between redraws, so the remembered hardpoint is clamped
             // into range.
@@ -69,7 +70,7 @@ namespace EarthSiege2.Resurrection {
             if (choices.Length > 24) { TextButton("<", new Rect(583, 245, 18, 15), _stockOffset > 0 ? () => { _stockOffset = Math.Max(0, _stockOffset - 24); ShowManagement("weapons"); } : (Action)null); TextButton(">", new Rect(607, 245, 18, 15), _stockOffset + 24 < choices.Length ? () => { _stockOffset += 24; ShowManagement("weapons"); } : (Action)null); }
         }
 
-        private System.Collections.Generic.Dictionary<string, object> Hangar() { return Map(_savedOverview, "hangar"); }
+        private Dictionary<string, object> Hangar() { return Map(_savedOverview, "hangar"); }
         private string HercLabel(int i) {
             var herc = Rows(Hangar(), "hercs").FirstOrDefault(h => Num(h, "index", 0) == i);
             return herc == null ? "EMPTY" : NativeName("hercs", (int)Num(herc, "type", 0));
@@ -104,7 +105,7 @@ namespace EarthSiege2.Resurrection {
             await task;
         }
 
-        private async System.Threading.Tasks.Task<bool> ChangeHangar(string action, string screen, int value) {
+        private async Task<bool> ChangeHangar(string action, string screen, int value) {
             if (_nativePreparing || _sessionPreparing || _sessionActive) return false;
             _nativePreparing = true;
             bool strip = action == "strip-weapons", committed = false;
@@ -166,7 +167,7 @@ namespace EarthSiege2.Resurrection {
             await task;
         }
 
-        private async System.Threading.Tasks.Task<bool> RefreshHangarBriefing() {
+        private async Task<bool> RefreshHangarBriefing() {
             if (_nativePreparing || _sessionPreparing || _sessionActive) return false;
             ResetScreen("briefing", "service-base.png"); AddTabs("briefing"); DrawParagraph("Preparing mission...", new Rect(24, 68, 584, 40));
             // On failure the hangar edits stay saved and the bay screen is shown again.
@@ -175,11 +176,11 @@ namespace EarthSiege2.Resurrection {
             return true;
         }
 
-        private void ConfirmStockScrap(System.Collections.Generic.Dictionary<string, object> item) {
+        private void ConfirmStockScrap(Dictionary<string, object> item) {
             _armoryIdent = (int)Num(item, "ident", 0); ArmoryScrap();
         }
 
-        private async System.Threading.Tasks.Task ReconcileCampaignReturn(string sessionId) {
+        private async Task ReconcileCampaignReturn(string sessionId) {
             _nativePreparing = true;
             try {
                 var result = await RunPreparationWorker(Quote(Path.Combine(_root, "c65/hangar.py")) + " reconcile --session " + Quote(sessionId));
@@ -227,7 +228,7 @@ namespace EarthSiege2.Resurrection {
             if (await _independentTask && !_closing) StartSession(false);
         }
 
-        private async System.Threading.Tasks.Task<bool> PrepareIndependent(string mode) {
+        private async Task<bool> PrepareIndependent(string mode) {
             _nativePreparing = true;
             ShowLoading(mode == "demo" ? "DEMO STARTING" : "MISSION STARTING", "Preparing original independent resources...");
             try {
@@ -261,7 +262,7 @@ namespace EarthSiege2.Resurrection {
             if (files == null || !files.Keys.OrderBy(k => k).SequenceEqual(expected.OrderBy(k => k))) return false;
             // Each listed file must resolve inside the preparation folder, exist, and match its
             // recorded SHA-256 and byte count.
-            foreach (var item in files) { string f = Path.GetFullPath(Path.Combine(root, item.Key)); var meta = item.Value as System.Collections.Generic.Dictionary<string, object>; if (!f.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !File.Exists(f) || Sha(f) != Str(meta, "sha256", "") || new FileInfo(f).Length != Num(meta, "bytes", 0)) return false; }
+            foreach (var item in files) { string f = Path.GetFullPath(Path.Combine(root, item.Key)); var meta = item.Value as Dictionary<string, object>; if (!f.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !File.Exists(f) || Sha(f) != Str(meta, "sha256", "") || new FileInfo(f).Length != Num(meta, "bytes", 0)) return false; }
             return true;
         }
 
@@ -273,7 +274,7 @@ namespace EarthSiege2.Resurrection {
             await _independentTask;
         }
 
-        private async System.Threading.Tasks.Task<bool> LoadTraining() {
+        private async Task<bool> LoadTraining() {
             _nativePreparing = true;
             try {
                 // Settings are fetched once; later visits reuse the in-memory values, including

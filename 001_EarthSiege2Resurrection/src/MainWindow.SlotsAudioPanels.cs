@@ -255,9 +255,9 @@ namespace EarthSiege2.Resurrection
         /// bitmap were mirrored. For width 10 with opaque columns 2..5 it returns 10-1-2-5 = 2. A
         /// fully transparent bitmap returns 0.
         /// </summary>
-        static int MirroredCenterOffset(System.Windows.Media.Imaging.BitmapSource source)
+        static int MirroredCenterOffset(BitmapSource source)
         {
-            var pixels = new System.Windows.Media.Imaging.FormatConvertedBitmap(source,System.Windows.Media.PixelFormats.Bgra32,null,0);
+            var pixels = new FormatConvertedBitmap(source,PixelFormats.Bgra32,null,0);
             int width = pixels.PixelWidth, height = pixels.PixelHeight, left = width, right = -1;
             var bytes = new byte[width * height * 4];
             pixels.CopyPixels(bytes,width * 4,0);
@@ -290,7 +290,7 @@ namespace EarthSiege2.Resurrection
         {
             ClearNativeRegion(area);
             var models = Map(PanelAssets,"models"); var model=Map(models,kind.ToString()); if(model==null) return;
-            var target = new Canvas { Width = area.Width, Height = area.Height, ClipToBounds = true, Background = System.Windows.Media.Brushes.Black };
+            var target = new Canvas { Width = area.Width, Height = area.Height, ClipToBounds = true, Background = Brushes.Black };
             Canvas.SetLeft(target,area.X); Canvas.SetTop(target,area.Y); _canvas.Children.Add(target);
             // Grid lines start at 16, so the left and top edges carry no line.
             for (int x = 16; x < area.Width; x += 16) target.Children.Add(new System.Windows.Shapes.Line { X1=x,Y1=0,X2=x,Y2=area.Height,Stroke=new SolidColorBrush(Palette(34)),StrokeThickness=1,IsHitTestVisible=false });
