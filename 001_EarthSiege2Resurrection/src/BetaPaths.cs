@@ -1,25 +1,24 @@
 using System.IO;
 
 /// <summary>
-/// Central path resolver for all beta runtime scripts.
+/// Central path resolver for the front end's runtime scripts and data.
 ///
-/// Scripts live at:
-///   D:\GameStudio7.8\Arcobaleno\games\{game}\runtime\{script}
-///   D:\GameStudio7.8\Arcobaleno\Data\          (game-wide JSON data)
-///   D:\GameStudio7.8\Arcobaleno\games\Shared\  (reserved for shared scripts)
+/// They live at:
+///   {install}\Programs\Game\runtime\{script}
+///   {install}\Data\                  (the program's JSON data and user data)
+///   {install}\Programs\Shared\       (reserved for shared scripts)
 ///
-/// Usage from any beta runtime script:
-///   string gameFile = Path.GetDirectoryName(+thisDir);   -- the game folder
-///   string dataPath = BetaPaths.Data(gameFile);
-///   string filePath = Path.Combine(dataPath, "kits.json");
+/// Usage from the front end, which runs from the Game folder:
+///   string dataPath = BetaPaths.Data(AppDomain.CurrentDomain.BaseDirectory);
+///   string filePath = Path.Combine(dataPath, "run", "open.json");
 /// </summary>
 internal static class BetaPaths
 {
     /// <summary>
     /// Returns the absolute path for a runtime script file.
     /// </summary>
-    /// <param name="game">The game folder path, e.g. D:\GameStudio7.8\Arcobaleno\games\runeforge</param>
-    /// <param name="script">The runtime script filename, e.g. kit_engine.cs</param>
+    /// <param name="game">The game folder path, e.g. C:\Games\ES2R\Programs\Game</param>
+    /// <param name="script">The runtime script filename, e.g. frontend_store.py</param>
     internal static string Runtime(string game, string script)
     {
         // If script is a rooted path, Combine drops game and "runtime".
@@ -32,8 +31,8 @@ internal static class BetaPaths
     /// <param name="game">The game folder path</param>
     internal static string Data(string game)
     {
-        // Two ".." steps climb from games\{game} past games to the root, so games\runeforge
-        // resolves to the Data folder beside games. GetFullPath collapses the "..", and a relative
+        // Two ".." steps climb from Programs\Game past Programs to the root, so Programs\Game
+        // resolves to the Data folder beside Programs. GetFullPath collapses the "..", and a relative
         // game path resolves against the current directory.
         return Path.GetFullPath(Path.Combine(game, "..", "..", "Data"));
     }
@@ -44,7 +43,7 @@ internal static class BetaPaths
     /// <param name="game">The game folder path</param>
     internal static string Shared(string game)
     {
-        // One ".." gives games\Shared, a sibling of the game folder.
+        // One ".." gives Programs\Shared, a sibling of the game folder.
         return Path.GetFullPath(Path.Combine(game, "..", "Shared"));
     }
 }
