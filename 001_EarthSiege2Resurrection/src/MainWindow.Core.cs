@@ -35,7 +35,7 @@ namespace EarthSiege2.Resurrection {
   /// </summary>
   public MainWindow() {
    _userRoot=BetaPaths.Data(_root);ValidateUserRoot();LoadPrivateSettings();
-   // The layout file's name is not settled by the code; layout.json beside the native UI art is the plainest.
+   // The screen layout is layout.json, beside the native UI art.
    _layout=ReadMap(NativePath("layout.json"));
    Title="EarthSiege II: Resurrection";Background=Brushes.Black;WindowState=WindowState.Maximized;
    Content=_viewport=new Grid{Background=Brushes.Black,Children={new Viewbox{Stretch=Stretch.Uniform,Child=_canvas}}};
@@ -82,7 +82,7 @@ namespace EarthSiege2.Resurrection {
   /// any window exists and never throws.
   /// </summary>
   internal static void RecordError(Exception error){try{string logs=Path.Combine(BetaPaths.Data(AppDomain.CurrentDomain.BaseDirectory),"user-data","logs");Directory.CreateDirectory(logs);File.AppendAllText(Path.Combine(logs,"frontend-error.log"),DateTimeOffset.UtcNow.ToString("o",CultureInfo.InvariantCulture)+" "+error+Environment.NewLine,new UTF8Encoding(false));}catch(Exception){}}
-  // The native UI art folder's name is not settled by the code; assets\native-ui beside assets\native-audio is the plainest.
+  // The native UI art lives in assets\native-ui, beside assets\native-audio.
   private string NativePath(string relative){return Path.Combine(_assetRoot,"assets","native-ui",relative);}
   private string UserData{get{return Path.Combine(_userRoot,"user-data");}}
   private BitmapSource ImageFile(string relative){BitmapSource cached;if(_imageFiles.TryGetValue(relative,out cached))return cached;var i=new BitmapImage();i.BeginInit();i.CacheOption=BitmapCacheOption.OnLoad;i.UriSource=new Uri(NativePath(relative));i.EndInit();i.Freeze();return _imageFiles[relative]=i;}

@@ -65,9 +65,9 @@ namespace EarthSiege2.Resurrection {
 
   /// <summary>
   /// The map is loaded once per preparation and kept across redraws of the briefing, so scrolling
-  /// does not restart its fly-through. The map's configuration, tactical-map.json beside
-  /// armory.json, is the plainest name the code leaves open; its arrowButtons rows give each
-  /// arrow's action, rect and normal and pressed frames.
+  /// does not restart its fly-through. The map's configuration is tactical-map.json beside
+  /// armory.json; its arrowButtons rows give each arrow's action, rect and normal and pressed
+  /// frames.
   /// </summary>
   void DrawTacticalMap(){_tacticalImage=null;string config=Path.Combine(_root,"tactical-map.json");
    try{if(_tactical==null||_tacticalPreparation!=_preparedId){_tactical=TacticalMap.Load(Path.Combine(UserData,"modes","p",_preparedId??""),config);_tacticalPreparation=_preparedId;_tacticalError=null;}
@@ -82,8 +82,8 @@ namespace EarthSiege2.Resurrection {
 
   /// <summary>
   /// The native opening over the main menu, at 60 frames a second from its own clock. The frames
-  /// are listed with their hashes in hangar-opening.json beside alpha-transition.json (a name the
-  /// code leaves open) and checked before any is shown.
+  /// are listed with their hashes in hangar-opening.json beside alpha-transition.json and checked
+  /// before any is shown.
   /// </summary>
   void StartHangarOpening(){StopOpening();if(!Flag(_settings,"animateHangar",false)||_screen!="main-menu"||_videoLayer!=null)return;
    try{BitmapSource[] frames=Rows(ReadMap(Path.Combine(_root,"hangar-opening.json")),"frames").Select(f=>{string path=Str(f,"path");if(Sha(path)!=Str(f,"sha256"))throw new InvalidDataException("Native opening frame identity differs");var i=new BitmapImage();i.BeginInit();i.CacheOption=BitmapCacheOption.OnLoad;i.UriSource=new Uri(path);i.EndInit();i.Freeze();return (BitmapSource)i;}).ToArray();
